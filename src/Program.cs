@@ -1,0 +1,76 @@
+using System;
+using System.Windows.Forms;
+using System.IO;
+using System.Reflection;
+using System.Diagnostics;
+using CrashReporterDotNET;
+using System.Globalization;
+using AutoUpdaterDotNET;
+using System.Net.Http;
+using System.Security.Cryptography;
+
+namespace BrariVia
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            if (!Debugger.IsAttached)
+            {
+                AppDomain.CurrentDomain.UnhandledException += (sender, args) =>
+                {
+                    SendCrashReport((Exception)args.ExceptionObject);
+                    Environment.Exit(0);
+                };
+                Application.ThreadException += (sender, args) => { SendCrashReport(args.Exception); };
+            }
+            if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Length > 1)
+            {
+                System.Windows.Forms.MessageBox.Show("An instance of the application is already running, Please check in your taskbar or system tray."
+                    , "BrariVia Already Running"
+                    , MessageBoxButtons.OK
+                    , MessageBoxIcon.Information);
+                Application.Exit();
+                Process.GetCurrentProcess().Kill();
+            }
+            if (Globals.env.Equals("production"))
+            {
+                Globals.ApiServerUrl = "https://apiv2.service.example/";
+                Globals.sProtocol = "HTTPS";
+                Globals.basicAuth = "<BASIC_AUTH_TOKEN>";
+            }
+            else if (Globals.env.Equals("development"))
+            {
+                Globals.ApiServerUrl = "https://api3.service.example/";
+                Globals.sProtocol = "HTTPS";
+                Globals.basicAuth = "<BASIC_AUTH_TOKEN>";
+            }
+
+            
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new frmWelcome());
+        }
+
+        public static void SendCrashReport(Exception exception, string developerMessage = "")
+        {
+            var rc = new ReportCrash
+            {
+                CurrentCulture = new CultureInfo("en-US"),
+                AnalyzeWithDoctorDump = false,
+                SmtpHost = "email-smtp.ap-south-1.amazonaws.com",
+                Port = 587,
+                UserName = "<SMTP_USERNAME>",
+                Password = "<SMTP_PASSWORD>",
+                EnableSSL = true,
+                FromEmail = "noreply@service.example",
+                CaptureScreen = true,
+                DeveloperMessage = Globals.mId + " : " + developerMessage,
+                ToEmail = "project@service.example"
+            };
+
+            rc.Send(exception);
+        }
+    }
+}

@@ -16,7 +16,7 @@ namespace BrariVia
         public static SQLiteConnection cnn;
         public SQLiteDatabase()
         {
-            Globals.DataFileName = Globals.appDataPath + "\\local.db";
+            Globals.DataFileName = Path.Combine(Globals.appDataPath, "local.db");
             dbConnection = "Data Source = " + Globals.DataFileName + "; Version = 3; New = false; Compress = True;";
         }
 
@@ -162,7 +162,7 @@ namespace BrariVia
             return nextId;
         }
 
-        public long ExecuteNonQuery(string sql, bool writeToSql, string tablename = "")
+        public long ExecuteNonQuery(string sql, bool writeToSql = false, string tablename = "")
         {
             try
             {

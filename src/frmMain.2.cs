@@ -12,7 +12,6 @@ using AMS.Profile;
 using Microsoft.Win32;
 using AutoUpdaterDotNET;
 using Ionic.Zip;
-using Toast;
 using CrashReporterDotNET;
 
 namespace BrariVia

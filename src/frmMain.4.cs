@@ -19,7 +19,6 @@ using kp.Toaster;
 using Newtonsoft.Json;
 using CrashReporterDotNET;
 using AutoUpdaterDotNET;
-using WinFormAnimation;
 namespace BrariVia
 {
     public partial class frmMain : Form
@@ -120,8 +119,8 @@ namespace BrariVia
                         StringDictionary dict = new StringDictionary();
                         // StringDictionary stores keys in lower case and throws if the same key is
                         // added twice.
-                        dict.Add("machineId", Globals.mId);
-                        dict.Add("deviceId", Globals.deviceId);
+                        dict.Add("machineId", Globals.mId.ToString());
+                        dict.Add("deviceId", Globals.desktopId);
 
                         NameValueCollection gets = new NameValueCollection();
                         gets.Add("action", "check_internet_conn");
@@ -215,8 +214,8 @@ namespace BrariVia
                         }
 
                         StringDictionary dict = new StringDictionary();
-                        dict.Add("machineId", Globals.mId);
-                        dict.Add("deviceId", Globals.deviceId);
+                        dict.Add("machineId", Globals.mId.ToString());
+                        dict.Add("deviceId", Globals.desktopId);
 
                         // A qrCodeStr shorter than 20 characters is treated as not paired.
                         if (Globals.nlmUser.NLM.IsConnectedToInternet == false || Globals.qrCodeStr.Length < 20)
@@ -261,8 +260,8 @@ namespace BrariVia
                         }
 
                         StringDictionary dict = new StringDictionary();
-                        dict.Add("machineId", Globals.mId);
-                        dict.Add("deviceId", Globals.deviceId);
+                        dict.Add("machineId", Globals.mId.ToString());
+                        dict.Add("deviceId", Globals.desktopId);
 
                         // This is the inverse of the CheckConnClients condition: data-entry checks
                         // happen only while the users panel is hidden.

@@ -14,22 +14,16 @@ using System.IO;
 using Ionic.Zip;
 using System.IO.Compression;
 using System.Net.NetworkInformation;
-using QRCode;
 using System.Net.Http;
 using System.Net;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CircularProgressBar;
 using PN = System.Drawing.Printing;
 using System.Management;
-using TallyConnector;
-using Ini;
 using NLog;
 using System.Diagnostics;
-using WinFormAnimation;
 using AutoUpdaterDotNET;
-using ToastNotifications;
 using CrashReporterDotNET;
 using DeviceId;
 
@@ -38,7 +32,6 @@ namespace BrariVia
     public partial class frmMain : Form
     {
         delegate void SetTextCallback(string text);
-        delegate void SetProgressBar(int percentage);
 
     }
     class Globals
@@ -55,7 +48,7 @@ namespace BrariVia
 
         public static string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrariVia2");
         public static string DataFileName;
-        public static string SqlFileName = appDataPath + "\\local.sq";
+        public static string SqlFileName = Path.Combine(appDataPath, "local.sq");
         public static string zipFileName;
 
         public static SQLiteDatabase db = new SQLiteDatabase();
@@ -70,7 +63,7 @@ namespace BrariVia
 
         public static HttpClient httpClient = new HttpClient(handler: new HttpClientHandler { UseProxy = false });
 
-        public static Profile settings = new Xml(appDataPath + "\\config.xml");
+        public static Profile settings = new Xml(Path.Combine(appDataPath, "config.xml"));
         public static string ApiServerUrl = "";
 
         public static string TallyHost = "localhost";
@@ -134,8 +127,8 @@ namespace BrariVia
             }
 
             var ft = DateTimeOffset.UtcNow.ToFileTime().ToString();
-            SqlFileName = appDataPath + "\\" + mId + "-" + ft + ".sq";
-            zipFileName = appDataPath + "\\" + mId + "-" + ft + ".zip";
+            SqlFileName = Path.Combine(appDataPath, mId + "-" + ft + ".sq");
+            zipFileName = Path.Combine(appDataPath, mId + "-" + ft + ".zip");
             if (File.Exists(SqlFileName))
             {
                 sw = File.AppendText(SqlFileName);

@@ -18,7 +18,6 @@ using BrariVia.TallyWs;
 using Newtonsoft.Json;
 using System.Drawing.Imaging;
 using AutoUpdaterDotNET;
-using ToastNotifications;
 using System.Threading.Tasks;
 using System.Runtime.ExceptionServices;
 using BrariVia.Properties;
@@ -338,91 +337,6 @@ namespace BrariVia
                     Globals.isTallySyncing = false;
                     btnStart.Text = "Start Syncing";
                 }
-            }
-        }
-
-        private async Task RecursiveDriveUpload(int repeatCount, bool isAutoSync)
-        {
-            int cloudResult = 0;
-            if (this.nextStartTime != null)
-            {
-                // Timer.Interval accepts only values above zero and the cast is to int, so
-                // nextStartTime must be in the future and within about 24 days. For example, 90
-                // seconds ahead gives 90000.
-                this.tmTallySync.Interval = (int)this.nextStartTime.Subtract(DateTime.Now).TotalMilliseconds;
-            }
-            // repeatCount starts at 1 and is increased before each upload, so at most two uploads
-            // happen. The first runs at 2, and a -1 result retries once at 3. A second -1 gives
-            // up.
-            if (repeatCount <= 2)
-            {
-                if (isAutoSync)
-                {
-                    updatePG("Status : Syncing to cloud", Color.Blue, 40, Color.White);
-                    Globals.currentDriveSize = 0;
-                }
-                repeatCount++;
-                cloudResult = CloudSync.driveUploadAPI();
-                // Only -2, -3, 1 and -1 are handled. Any other result, such as 0, changes no label
-                // and falls through to the check at 382.
-                if (cloudResult == -2 || cloudResult == -3) //-2 because cloud size upload failed -3 Table update failed
-                {
-                    lblVerUpdate.Visible = true;
-                    lblVerUpdate.ForeColor = Color.Red;
-                    if (cloudResult == -2)
-                    {
-                        lblVerUpdate.Text = "Error : Failed to sync, please try again or send log.";
-                    }
-                    if (cloudResult == -3)
-                    {
-                        lblVerUpdate.Text = "Error : Cloud data updation failed, please send log.";
-                    }
-                    pboxTallyStatus.Image = Resources.Red;
-                    tmTallySync.Stop();
-                    Globals.isTallySyncing = false;
-                }
-                else if (cloudResult == 1)
-                {
-                    lblVerUpdate.Visible = true;
-                    lblVerUpdate.ForeColor = Color.Red;
-                    lblVerUpdate.Text = "Error : Zip file size exceeds more than " + Globals.MaxAtachmntSize + " MB. \nGo to company selection and unselect the companies or contact administrator";
-                    tmTallySync.Stop();
-                    Globals.isTallySyncing = false;
-                }
-                else if (cloudResult == -1) //Failed
-                {
-                    if (repeatCount < 3)
-                    {
-                        updatePG("Status : Syncing to cloud, Retry " + repeatCount + " of 2", Color.Blue, 40, Color.White);
-                        await RecursiveDriveUpload(repeatCount, isAutoSync);
-                    }
-                    else
-                    {
-                        repeatCount = 1;
-
-                        lblVerUpdate.Visible = true;
-                        lblVerUpdate.ForeColor = Color.Red;
-                        pboxTallyStatus.Image = Resources.Red;
-                        lblVerUpdate.Text = Globals.syncStatus;
-                        if ((int)this.nextStartTime.Subtract(DateTime.Now).TotalMilliseconds > tmTallySync.Interval)
-                        {
-                            lblVerUpdate.Text += ". Will retry in 30 minutes";
-                            tmTallySync.Interval = (int)this.nextStartTime.Subtract(DateTime.Now).TotalMilliseconds;
-                        }
-                        //LogUpload
-                        LogFileUpload(Globals.userGuid);
-
-                        tmTallySync.Stop();
-                        Globals.isTallySyncing = false;
-
-                    }
-                }
-            }
-            // Each call has its own repeatCount. After a retry returns, the calling frame still
-            // holds 2.
-            if (repeatCount < 3)
-            {
-                ShowVersionUpdate();
             }
         }
 

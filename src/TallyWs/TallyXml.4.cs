@@ -741,14 +741,5 @@ namespace BrariVia.TallyWs
                 Globals.writeLog("p_trn_closingstock_ledger", strResp + "\r\n" + e.ToString());
             }
         }
-        /// <summary>
-        /// Doubles each single quote so a value stays one SQL string literal. For example, "Owner's
-        /// Store" becomes "Owner''s Store". Null is returned unchanged, and string concatenation
-        /// then turns it into the empty literal ''.
-        /// </summary>
-        private static string sqlLiteral(string value)
-        {
-            return value == null ? value : value.Replace("'", "''");
-        }
     }
 }

@@ -19,25 +19,25 @@ namespace BrariVia.TallyWs
             string strResp = "";
             try
             {
-                // The fields are read from a top-level "Value" object in the JSON. A missing field
-                // or invalid JSON throws, and the catch below turns that into a FAIL message.
+                // A missing field or invalid JSON throws, and the catch below turns that into a
+                // FAIL message.
                 dynamic vouData = JsonConvert.DeserializeObject(vouRecord);
                 strResp = Envelope.InsertVoucher;
                 strResp = strResp.Replace("$$REPORT_NAME", "Vouchers");
-                strResp = strResp.Replace("$$VOUCHER_TYPE", XmlText(vouData.Value.voucherType));
+                strResp = strResp.Replace("$$VOUCHER_TYPE", XmlText(vouData.voucherType.Value));
                 strResp = strResp.Replace("$$COMPANY_NAME", XmlText(compName));
-                strResp = strResp.Replace("$$VOUCHER_DATE", XmlText(vouData.Value.voucherDate));
-                strResp = strResp.Replace("$$REFERENCE", XmlText((vouData.Value.id).ToString()));
-                strResp = strResp.Replace("$$LEDGER_NAME", XmlText(vouData.Value.ledgerName));
-                strResp = strResp.Replace("$$VOUCHER_NUMBER", XmlText(vouData.Value.voucherNumber));
-                strResp = strResp.Replace("$$NARRATION", XmlText(vouData.Value.narration));
-                strResp = strResp.Replace("$$AMOUNT", XmlText((vouData.Value.ledgerAmount).ToString()));
-                strResp = strResp.Replace("$$PAYMENT_MODE", XmlText((vouData.Value.paymentMode).ToString()));
-                strResp = strResp.Replace("$$PAYMODE_AMT", XmlText((vouData.Value.paymentModeAmount).ToString()));
-                strResp = strResp.Replace("$$ISOPTIONAL", XmlText((vouData.Value.isOptional).ToString()));
+                strResp = strResp.Replace("$$VOUCHER_DATE", XmlText(vouData.voucherDate.Value));
+                strResp = strResp.Replace("$$REFERENCE", XmlText((vouData.id.Value).ToString()));
+                strResp = strResp.Replace("$$LEDGER_NAME", XmlText(vouData.ledgerName.Value));
+                strResp = strResp.Replace("$$VOUCHER_NUMBER", XmlText(vouData.voucherNumber.Value));
+                strResp = strResp.Replace("$$NARRATION", XmlText(vouData.narration.Value));
+                strResp = strResp.Replace("$$AMOUNT", XmlText((vouData.ledgerAmount.Value).ToString()));
+                strResp = strResp.Replace("$$PAYMENT_MODE", XmlText((vouData.paymentMode.Value).ToString()));
+                strResp = strResp.Replace("$$PAYMODE_AMT", XmlText((vouData.paymentModeAmount.Value).ToString()));
+                strResp = strResp.Replace("$$ISOPTIONAL", XmlText((vouData.isOptional.Value).ToString()));
                 // The match ignores case. Any type other than "payment", such as a receipt, gets
                 // the opposite pair of flags.
-                if((vouData.Value.voucherType).ToLower() == "payment")
+                if((vouData.voucherType.Value).ToLower() == "payment")
                 {
                     strResp = strResp.Replace("$$POSITIVE_A", "Yes");
                     strResp = strResp.Replace("$$POSITIVE_B", "No");

@@ -5,7 +5,6 @@ namespace BrariVia.TallyWs
     using System.Management;
     using System.Windows.Forms;
 
-    using BrariVia.Service;
 
     partial class TallyXml
     {   

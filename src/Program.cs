@@ -46,8 +46,9 @@ namespace BrariVia
                 Globals.sProtocol = "HTTPS";
                 Globals.basicAuth = "<BASIC_AUTH_TOKEN>";
             }
+            // The API server address in App.config takes the place of the one the env block names.
+            Globals.ApiServerUrl = System.Configuration.ConfigurationManager.AppSettings["ApiServerUrl"] ?? Globals.ApiServerUrl;
 
-            
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new frmWelcome());

@@ -66,6 +66,7 @@ namespace BrariVia
             });
             // Runs off the UI thread and reports back only through the progress callback.
             Task.Run(() => CheckTallyConn(statusTally));
+            Task.Run(() => PeriodicTallyCheck(statusTally));
 
 
 
@@ -86,6 +87,7 @@ namespace BrariVia
 
             });
             Task.Run(() => CheckInternetConn(statusInternet));
+            Task.Run(() => PeriodicInternetCheck(statusInternet));
 
 
             Progress<string> connClient = new Progress<string>(strClients =>
@@ -93,6 +95,7 @@ namespace BrariVia
                 RefreshClients(strClients);
             });
             Task.Run(() => CheckConnClients(connClient));
+            Task.Run(() => PeriodicClientCheck(connClient));
 
 
             Progress<string> dataObj = new Progress<string>(vouchers =>
@@ -118,6 +121,8 @@ namespace BrariVia
                     Globals.writeLog("CheckDataEntry", vouchers + "\n" + ex.ToString());
                 }
             });
+            // A data entry that reached Tally is synced to the cloud by the window's own sync.
+            Globals.tsm = new TallySync(this, () => StartTallySchedule(true, false, true));
             Task.Run(() => CheckDataEntry(dataObj));
 
         }

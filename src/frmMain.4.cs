@@ -108,7 +108,8 @@ namespace BrariVia
          }
         async Task CheckInternetConn(IProgress<bool> progress)
         {
-            
+            while (true)
+            {
                 await Task.Run(() =>
                 {
 
@@ -195,8 +196,8 @@ namespace BrariVia
                     }
 
                 });
-            
-          
+                await Task.Delay(TimeSpan.FromSeconds(Convert.ToDouble(System.Configuration.ConfigurationManager.AppSettings["InternetCheckSeconds"])));
+            }
         }
         async Task CheckConnClients(IProgress<string> progress)
         {
@@ -242,7 +243,8 @@ namespace BrariVia
         }
         async Task CheckDataEntry(IProgress<string> progress)
         {
-           
+            while (true)
+            {
                 await Task.Run(() =>
                 {
                     string resp = "";
@@ -283,6 +285,7 @@ namespace BrariVia
                         {
                             return;
                         }
+                        progress.Report(resp);
 
                         Globals.tsm.InitiateTallySync("STANDALONE", "USERREQUEST");
 
@@ -330,8 +333,8 @@ namespace BrariVia
                         Globals.writeLog("CheckDataEntry", "ErrorInProcess: " + resp + "--" + ex.Message);
                     }
                 });
-            
-           
+                await Task.Delay(TimeSpan.FromSeconds(Convert.ToDouble(System.Configuration.ConfigurationManager.AppSettings["DataCheckSeconds"])));
+            }
         }
 
         /// <summary>

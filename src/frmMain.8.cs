@@ -80,6 +80,24 @@ namespace BrariVia
         public static string syncType = "Regular";
         public static List<Task> tasksToWait = new List<Task>();
 
+        // Filled by CheckInternetConn from desktop/check-internet-conn; frmFeatures shows them.
+        public static string showNotification, showContinue, showContinueNo, registerPremise;
+        public static string trialEndDate = "", tdresp = "", subscription = "", subEndDate = "", showHelpText = "";
+        public static string sessionId = "";
+        public static string currentIP = "";
+        public static bool communicationAllowed = false;
+        public static TallySync tsm;
+
+        // Read by CheckTallyConn; an empty company skips that check.
+        public static string strTallyVersion = "";
+        public static string company = "";
+        public static string tallyXmlLandedOn = "";
+        public static string TALLY_INITIAL_DIR = appDataPath;
+        public static string TALLY_CREDITNOTES_DIR = "CreditNotes";
+        public static string TALLY_DEBITNOTES_DIR = "DebitNotes";
+        public static bool openTallyMessageBox = false;
+        public static string checkTallyConnectionXML = BrariVia.TallyWs.Envelope.ActiveCompany;
+
 
         #region "Process"
         public const string AppUpdateUrl = "https://static.vendor.example/AutoUpdate.xml";
@@ -140,6 +158,37 @@ namespace BrariVia
             sw.Write("set sql_safe_updates=0~|~SET sql_mode = ALLOW_INVALID_DATES~|~");
         }
 
+
+        /// <summary>
+        /// A missing or null value becomes "", anything else its trimmed text.
+        /// </summary>
+        public static string ValidateString(object value)
+        {
+            return value == null ? "" : value.ToString().Trim();
+        }
+
+        public static string DictToJson(System.Collections.Specialized.StringDictionary dict)
+        {
+            return JsonConvert.SerializeObject(dict.Keys.Cast<string>().ToDictionary(k => k, k => dict[k]));
+        }
+
+        public static string myIp()
+        {
+            return nlmUser.NLM.GetInternetIP();
+        }
+
+        /// <summary>
+        /// The phone pairs by scanning this text, so it holds the machine id, the IP it reaches the
+        /// desktop on and the zip key. The open main window shows it on its own thread.
+        /// </summary>
+        public static void showQrCode()
+        {
+            qrCodeStr = JsonConvert.SerializeObject(new { machineId = mId, ipAddress = currentIP, key = enckey });
+            foreach (frmMain frm in Application.OpenForms.OfType<frmMain>().ToList())
+            {
+                frm.BeginInvoke(new Action(() => frm.GenerateQrCode(qrCodeStr)));
+            }
+        }
 
         public static void writeSql(string text)
         {

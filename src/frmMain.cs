@@ -16,6 +16,8 @@ using ZXing.QrCode;
 using ZXing.Common;
 using BrariVia.TallyWs;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Data.SQLite;
 using System.Drawing.Imaging;
 using AutoUpdaterDotNET;
 using System.Threading.Tasks;
@@ -540,7 +542,7 @@ namespace BrariVia
             notifyIcon1.Visible = true;
         }
 
-        private void GenerateQrCode(string qrText)
+        internal void GenerateQrCode(string qrText)
         {
 
             var qrEncOptions = new QrCodeEncodingOptions
@@ -679,6 +681,79 @@ namespace BrariVia
                 }
             }
 
+        }
+
+        /// <summary>
+        /// Takes a desktop/get-connected-user reply, or its data array, from any thread: the
+        /// clients table is made to match it on the UI thread and the grid is loaded again.
+        /// </summary>
+        private void RefreshClients(string text)
+        {
+            if (this.InvokeRequired)
+            {
+                SetTextCallback d = new SetTextCallback(RefreshClients);
+                this.Invoke(d, new object[] { text });
+                return;
+            }
+            try
+            {
+                if (string.IsNullOrEmpty(text))
+                {
+                    return;
+                }
+                JToken reply = JToken.Parse(text);
+                JArray users = reply as JArray ?? reply["data"] as JArray;
+                if (users == null)
+                {
+                    return;
+                }
+                Globals.db.ExecuteNonQuery("delete from clients");
+                foreach (JToken user in users)
+                {
+                    using (SQLiteCommand cmd = new SQLiteCommand("insert or replace into clients(client_id,name,email,device_info,status) values (@id,@name,@email,@device,@status)", SQLiteDatabase.cnn))
+                    {
+                        cmd.Parameters.AddWithValue("@id", (long)user["client_id"]);
+                        cmd.Parameters.AddWithValue("@name", (string)user["name"]);
+                        cmd.Parameters.AddWithValue("@email", (string)user["email"]);
+                        cmd.Parameters.AddWithValue("@device", (string)user["device_info"]);
+                        cmd.Parameters.AddWithValue("@status", (string)user["status"]);
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+                RefreshGrid("");
+            }
+            catch (Exception ex)
+            {
+                Globals.writeLog("RefreshClients", text + "\n" + ex.ToString());
+            }
+        }
+
+        private void disableControls()
+        {
+            SetSyncControls(false);
+        }
+
+        private void enableControls()
+        {
+            SetSyncControls(true);
+        }
+
+        /// <summary>
+        /// The sync and settings controls, enabled or not, from any thread.
+        /// </summary>
+        private void SetSyncControls(bool enabled)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Action<bool>(SetSyncControls), enabled);
+                return;
+            }
+            btnStart.Enabled = enabled;
+            btnSettings.Enabled = enabled;
+            btnRefresh.Enabled = enabled;
+            btnClear.Enabled = enabled;
+            btnBackup.Enabled = enabled;
+            tvCompany.Enabled = enabled;
         }
     }
 }

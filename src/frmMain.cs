@@ -111,6 +111,7 @@ namespace BrariVia
             // SQLite type. It points at the folder of this executable.
             Environment.SetEnvironmentVariable("PreLoadSQLite_BaseDirectory", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
             InitializeComponent();
+            AutoUpdater.ApplicationExitEvent += AutoUpdater_ApplicationExitEvent;
         }
         /// <summary>
         /// Calls from worker threads are marshalled to the UI thread with Invoke, which blocks

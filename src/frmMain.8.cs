@@ -124,8 +124,8 @@ namespace BrariVia
         }
         #endregion "Process"
 
-        public static PerformanceCounter ramCounter = new PerformanceCounter();
-        public static PerformanceCounter cpuCounter = new PerformanceCounter();
+        public static PerformanceCounter ramCounter = new PerformanceCounter("Memory", "Available MBytes");
+        public static PerformanceCounter cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
 
 
         public static void OpenSqlFile()

@@ -208,6 +208,8 @@ def ensure(db, table, cols):
 
 
 def run(db, stmt):
+    # MySQL's "delete from T alias where" is SQLite's "delete from T as alias where".
+    stmt = re.sub(r'^(\s*delete\s+from\s+\w+\s+)(?!where\b)(\w+\s+where\b)', r'\1as \2', stmt, flags=re.I)
     m = INSERT.match(stmt)
     if m:
         ensure(db, m.group(1), [c.strip(' `"\r\n\t') for c in m.group(2).split(',')])

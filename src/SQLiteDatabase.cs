@@ -97,9 +97,9 @@ namespace BrariVia
                 Globals.writeLog("ExecuteDBScripts", strJson + ", command = " + command + ", Exception = " + ex.ToString());
             }
         }
-        public void ExportDatabase()
+        public void ExportDatabase(string destination)
         {
-            using (var exportCnn = new System.Data.SQLite.SQLiteConnection(string.Format("Data Source={0}", Globals.DataFileName)))
+            using (var exportCnn = new System.Data.SQLite.SQLiteConnection(string.Format("Data Source={0}", destination)))
             {
                 exportCnn.Open();
                 cnn.BackupDatabase(exportCnn, "main", "main", -1, null, 0);

@@ -111,12 +111,12 @@ namespace BrariVia
             this.pictureBoxLoading = pnlClients.Put(new PictureBox { Image = Resources.loader, SizeMode = PictureBoxSizeMode.Zoom, Visible = false }, 10, 346, 24, 24);
             this.lblRemoving = pnlClients.Put(new Label { Visible = false }, 40, 350, 300, 20);
             this.dot = new DataGridViewImageColumn { HeaderText = "", Image = Resources.dot, ImageLayout = DataGridViewImageCellLayout.Zoom, Width = 24 };
-            this.Id = new DataGridViewTextBoxColumn { HeaderText = "Id", Visible = false };
-            this.name = new DataGridViewTextBoxColumn { HeaderText = "User", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill };
+            this.Id = new DataGridViewTextBoxColumn { HeaderText = "Id", DataPropertyName = "client_id", Visible = false };
+            this.name = new DataGridViewTextBoxColumn { HeaderText = "User", DataPropertyName = "userName", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill };
             this.name.DefaultCellStyle.WrapMode = DataGridViewTriState.True;
             this.Assign = new DataGridViewImageColumn { HeaderText = "Approve", Image = Resources.approve_btn, ImageLayout = DataGridViewImageCellLayout.Zoom, Width = 70 };
             this.Block = new DataGridViewImageColumn { HeaderText = "Remove", Image = Resources.remove_btn, ImageLayout = DataGridViewImageCellLayout.Zoom, Width = 70 };
-            this.status = new DataGridViewTextBoxColumn { HeaderText = "Status", Visible = false };
+            this.status = new DataGridViewTextBoxColumn { HeaderText = "Status", DataPropertyName = "status", Visible = false };
             this.dgvUsers = pnlClients.Put(new DataGridView
             {
                 AllowUserToAddRows = false,
@@ -125,11 +125,20 @@ namespace BrariVia
                 ReadOnly = true,
                 RowHeadersVisible = false,
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-                AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells,
+                RowTemplate = { Height = 40 },
+                ScrollBars = ScrollBars.Vertical,
                 BackgroundColor = Color.White
             }, 10, 36, 396, 304);
             this.dgvUsers.Columns.AddRange(this.dot, this.Id, this.name, this.Assign, this.Block, this.status);
             this.dgvUsers.CellContentClick += dgvUsers_CellContentClick;
+            // Unset image cells show their column's image (Mono leaves that to CellFormatting).
+            this.dgvUsers.CellFormatting += (s, e) =>
+            {
+                if (e.Value == null && this.dgvUsers.Columns[e.ColumnIndex] is DataGridViewImageColumn column)
+                {
+                    e.Value = column.Image;
+                }
+            };
             right.Controls.Add(this.pnlClients);
 
             this.ClientSize = new Size(980, 660);
@@ -141,21 +150,6 @@ namespace BrariVia
             this.Controls.Add(this.panel4);
             this.Load += frmMain_Load;
             this.FormClosing += frmMain_FormClosing;
-        }
-    }
-
-    internal static class Ui
-    {
-        // Places a control on its parent at the given bounds (with a text, if given) and returns it.
-        internal static T Put<T>(this Control parent, T control, int x, int y, int width, int height, string text = null) where T : Control
-        {
-            control.SetBounds(x, y, width, height);
-            if (text != null)
-            {
-                control.Text = text;
-            }
-            parent.Controls.Add(control);
-            return control;
         }
     }
 }

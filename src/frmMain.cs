@@ -410,7 +410,8 @@ namespace BrariVia
                 // When auto-started, the form stays hidden and only the tray icon is shown.
                 if (Globals.isAutoStart)
                 {
-                    this.Hide();
+                    // Show() makes the form visible once Load returns, so the hide is queued after it.
+                    this.BeginInvoke(new Action(this.Hide));
                     this.ShowInTaskbar = false;
                     this.WindowState = FormWindowState.Minimized;
                     notifyIcon1.BalloonTipText = "BrariVia minimized to system tray.";

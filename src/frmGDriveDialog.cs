@@ -1,0 +1,11 @@
+namespace BrariVia
+{
+    public class frmGDriveDialog : frmConfirm
+    {
+        public frmGDriveDialog() : base("Upload failed",
+            "The Tally data could not be uploaded to the cloud.\n\nPlease check that the internet is connected, then retry.",
+            "Retry", "RETRY")
+        {
+        }
+    }
+}

@@ -324,6 +324,13 @@ namespace BrariVia
                         {
                             timer.Interval = (100);
                         }
+                        // The timer belongs to this thread, so only this thread's message pump
+                        // can deliver its tick.
+                        while (timer.Enabled)
+                        {
+                            Application.DoEvents();
+                            Thread.Sleep(10);
+                        }
                         Thread.SpinWait(100000000);
                     }
                     catch (Exception ex)

@@ -584,9 +584,8 @@ namespace BrariVia
             if (File.Exists(Globals.SqlFileName))
             {
                 // The file is closed before deletion because Windows will not delete a file that
-                // is still open. The delete also runs when autosync keeps the app in the tray, so
-                // a later sync must reopen it through Globals.OpenSqlFile, as StartTallySchedule
-                // does.
+                // is still open. The delete also runs when autosync keeps the app in the tray; a
+                // new file is then opened below for the statements written after it.
                 Globals.CloseSqlFile();
                 if (File.Exists(Globals.SqlFileName))
                 {
@@ -599,6 +598,7 @@ namespace BrariVia
             if (Globals.autosync)
             {
                 e.Cancel = true; //keeps the application running in the tray
+                Globals.OpenSqlFile();
                 this.Hide();
                 notifyIcon1.BalloonTipText = "BrariVia minimized to system tray.";
                 notifyIcon1.Visible = true;

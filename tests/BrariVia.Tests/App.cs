@@ -202,13 +202,6 @@ namespace BrariVia.Tests
             }
         }
 
-        /// <summary>
-        /// After the window closed to the tray: closing deletes the sync script the program
-        /// writes to, and until a sync opens a new one every statement meant for it is skipped
-        /// (a year ticked in the tree is not saved). A sync would open it again; this does it at once.
-        /// </summary>
-        public void Reopened() => Globals.OpenSqlFile();
-
         /// <summary>Starts a sync with the Start button and waits for it to end; gives the status line.</summary>
         public string Sync(bool waitForEnd = true)
         {

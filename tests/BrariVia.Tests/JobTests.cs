@@ -341,7 +341,6 @@ namespace BrariVia.Tests
             }
             finally
             {
-                app.Reopened();
                 app.Ready();
             }
         }
@@ -413,17 +412,12 @@ namespace BrariVia.Tests
             Assert.True(app.Ui(() => app.Main.Visible));
             Assert.False(app.Ui(() => tray.Visible));
 
-            try
-            {
-                app.Ui(() => app.Main.Close());
-                Assert.False(app.Ui(() => app.Main.Visible));
-                Assert.True(app.Ui(() => tray.Visible));
-                Assert.Contains(app.Main, app.Ui(() => Application.OpenForms.Cast<Form>().ToList()));
-            }
-            finally
-            {
-                app.Reopened();
-            }
+            app.Ui(() => app.Main.Close());
+            Assert.False(app.Ui(() => app.Main.Visible));
+            Assert.True(app.Ui(() => tray.Visible));
+            Assert.Contains(app.Main, app.Ui(() => Application.OpenForms.Cast<Form>().ToList()));
+            // Still running, it keeps a script open for what it writes next.
+            Assert.True(File.Exists(Globals.SqlFileName));
         }
     }
 }

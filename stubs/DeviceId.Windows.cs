@@ -167,7 +167,7 @@ namespace DeviceId
             return null;
         }
 
-        private static string MachineId()
+        internal static string MachineId()
         {
             foreach (var path in new[] { "/etc/machine-id", "/var/lib/dbus/machine-id" })
             {

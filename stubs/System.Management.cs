@@ -31,7 +31,7 @@ namespace System.Management
         {
             var mo = new ManagementObject();
             mo.Properties["Caption"] = OsPrettyName();
-            mo.Properties["SerialNumber"] = MachineId();
+            mo.Properties["SerialNumber"] = DeviceId.HostFacts.MachineId();
             mo.Properties["OSArchitecture"] = Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit";
             return mo;
         }
@@ -56,23 +56,6 @@ namespace System.Management
             }
             return Environment.OSVersion.ToString();
         }
-
-        private static string MachineId()
-        {
-            foreach (var path in new[] { "/etc/machine-id", "/var/lib/dbus/machine-id" })
-            {
-                try
-                {
-                    if (!File.Exists(path)) continue;
-                    var id = File.ReadAllText(path).Trim();
-                    if (id.Length > 0) return id;
-                }
-                catch (Exception)
-                {
-                }
-            }
-            return "";
-        }
     }
 
     public class ManagementObjectCollection : IEnumerable<ManagementObject>
@@ -83,8 +66,6 @@ namespace System.Management
         {
             this.items = items;
         }
-
-        public int Count => items.Count;
 
         public IEnumerator<ManagementObject> GetEnumerator() => items.GetEnumerator();
 

@@ -610,6 +610,8 @@ namespace BrariVia
                 try
                 {
                     Globals.db.CloseDatabase();
+                    // Mono's Application.Exit raises FormClosing again on this form, with no guard.
+                    this.FormClosing -= frmMain_FormClosing;
                     Application.Exit();
                 }
                 finally

@@ -164,7 +164,8 @@ namespace BrariVia.Tests
             Assert.StartsWith("Status : Sync Completed", app.Text("lblStatus"));
             Assert.Equal(before + 1, app.CloudRequests());
             var next = DateTime.Parse(app.Text("lblNextSchedule"));
-            Assert.InRange((next - DateTime.Now).TotalMinutes, 18, 21);
+            // The label holds a time of day only: one past midnight is the next day.
+            Assert.InRange(((next - DateTime.Now).TotalMinutes + 1440) % 1440, 18, 21);
         }
 
         [Fact]

@@ -450,11 +450,11 @@ namespace BrariVia
                 }
 
                 tvCompany.Nodes.Clear();
-                // For every company that has no selected financial year, this marks its two
-                // highest-id years as selected. For example, a company with years 5, 6 and 7 and
-                // none selected gets 6 and 7. Companies that already have a selected year are left
-                // alone.
-                Globals.db.ExecuteNonQuery("update company_finyear set selected = 1 where id in (select id from(select id, RANK() OVER(PARTITION BY comp_id ORDER BY id desc) ValRank from company_finyear) rk where ValRank <= 2) and comp_id not in (select comp_id from company_finyear where selected = 1)", false, "");
+                // For every selected company (a new one is) that has no selected financial year,
+                // this marks its two highest-id years as selected. For example, a company with
+                // years 5, 6 and 7 and none selected gets 6 and 7. Companies that already have a
+                // selected year, and those the user unticked, are left alone.
+                Globals.db.ExecuteNonQuery("update company_finyear set selected = 1 where id in (select id from(select id, RANK() OVER(PARTITION BY comp_id ORDER BY id desc) ValRank from company_finyear) rk where ValRank <= 2) and comp_id not in (select comp_id from company_finyear where selected = 1) and comp_id in (select guid from company where selected = 1)", false, "");
                 DataTable dsCompany = Globals.db.GetDataTable("select * from company where inTally=1");
                 foreach (DataRow drCompany in dsCompany.Rows)
                 {

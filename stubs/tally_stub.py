@@ -1,11 +1,13 @@
 # A stand-in for the Tally host program (TallyPrime's XML-over-HTTP server), which these machines lack.
-"""Answers the requests of src/TallyWs/Envelope.cs from tally_data.json (one company, masters,
-vouchers): exports from the request's TDL (collection, route, fields), company, period and alter id
-filter; imports check names and add records with new ids, as Tally does.
+"""Answers the requests of src/TallyWs/Envelope.cs from tally_data.json (two companies open, each
+with its masters and vouchers; the first is Tally's current company): exports from the request's
+TDL (collection, route, fields), company, period and alter id filter; imports check names and add
+records with new ids to the company they name, as Tally does.
 
   python3 stubs/tally_stub.py [--port 9000] [--state DIR]     serve on 127.0.0.1
-  python3 stubs/tally_stub.py vouchers --state DIR             list the vouchers (guid, date, type, no)
-  python3 stubs/tally_stub.py delete-voucher --state DIR GUID  remove a voucher, as if deleted in Tally
+  python3 stubs/tally_stub.py vouchers --state DIR [--company NAME]             list the vouchers (guid, date, type, no)
+  python3 stubs/tally_stub.py delete-voucher --state DIR [--company NAME] GUID  remove a voucher, as if deleted in Tally
+(--company: the current company when not given.)
 
 The working copy is DIR/tally_data.json (copied from the shipped file on first use; the shipped
 file is never written). It is read on every request, so edits to it apply at once. Like Tally,
@@ -37,11 +39,11 @@ def load(d):
 
 
 def save(d, data):
-    """Writes the working copy as the shipped file is laid out: one record a line."""
+    """Writes the working copy as the shipped file is laid out: a company a block, one record a line."""
     js = lambda v: json.dumps(v, ensure_ascii=False)
-    rows = [' "%s": %s' % (k, "[\n  %s\n ]" % ",\n  ".join(map(js, v)) if isinstance(v, list) else js(v)) for k, v in data.items()]
+    rows = lambda b: ",\n".join('  "%s": %s' % (k, "[\n   %s\n  ]" % ",\n   ".join(map(js, v)) if isinstance(v, list) and v else js(v)) for k, v in b.items())
     with open(state_path(d) + ".tmp", "w", encoding="utf-8") as f:
-        f.write("{\n%s\n}\n" % ",\n".join(rows))
+        f.write("[\n%s\n]\n" % ",\n".join(" {\n%s\n }" % rows(b) for b in data))
     os.replace(state_path(d) + ".tmp", state_path(d))
 
 
@@ -86,10 +88,13 @@ def yes(s):
 
 
 class Books:
-    """The company's data and lookups over it."""
+    """One company's data and lookups over it; all holds every company open."""
 
-    def __init__(self, data):
-        self.d, self.c = data, data["company"]
+    def __init__(self, data, name=None):
+        """The company named, else the current one; d is None when no company has the name."""
+        self.all, self.changed = data, False
+        self.d = next((b for b in data if b["company"]["name"].lower() == name.strip().lower()), None) if name else data[0]
+        self.c = self.d and self.d["company"]
 
     def rec(self, kind, name):
         for r in self.d[kind]:
@@ -133,13 +138,12 @@ class Books:
         d, g, ref = self.d, self.guid, self.ref
         base = lambda r: {"GUID": g(r[0]), "ALTERID": r[1], "alt": r[1], "NAME": r[2]}
         if typ == "Company":
-            c = self.c
-            vals = [c["name"], c["guid"], 1, c["books_from"], c["books_from"], c["ending_at"], max([v["date"] for v in d["vouchers"]] or [""]),
-                    *c["period"], c["cheque_name"], c["contact"], c["phone"], c["email"], c["website"], *c["address"], c["state"],
-                    c["pincode"], c["country"], c["pan"], c["number"], c["destination"]]
             return [dict(zip(("NAME GUID ALTERID STARTINGFROM BOOKSFROM ENDINGAT LASTVOUCHERDATE _THISYEARBEG _THISYEAREND COMPANYCHEQUENAME "
                               "COMPANYCONTACTPERSON COMPANYCONTACTNUMBER EMAIL WEBSITE _ADDRESS1 _ADDRESS2 _ADDRESS3 STATENAME PINCODE "
-                              "COUNTRYNAME INCOMETAXNUMBER COMPANYNUMBER DESTINATION").split(), vals))]
+                              "COUNTRYNAME INCOMETAXNUMBER COMPANYNUMBER DESTINATION").split(),
+                             [c["name"], c["guid"], 1, c["books_from"], c["books_from"], c["ending_at"], max([v["date"] for v in b["vouchers"]] or [""]),
+                              *c["period"], c["cheque_name"], c["contact"], c["phone"], c["email"], c["website"], *c["address"], c["state"],
+                              c["pincode"], c["country"], c["pan"], c["number"], c["destination"]])) for b in self.all for c in [b["company"]]]
         if typ == "TaxUnit":
             return [{"NAME": self.c["gst_registration"], "GSTREGNUMBER": self.c["gstin"], "STATENAME": self.c["state"]}]
         if typ == "Group":
@@ -228,7 +232,7 @@ class Books:
                 "AllLedgerEntries": led, "AllInventoryEntries": inv}
 
 
-def keep(formula):
+def keep(formula, bk):
     """The collection filters the stand-in understands (the ones Envelope.cs writes)."""
     m = re.search(r"\$AlterID\s*>\s*(-?\d+)", formula, re.I)
     if m:
@@ -236,7 +240,7 @@ def keep(formula):
     if "Automatic" in formula:
         return lambda o: o.get("auto")
     if "##SVCurrentCompany" in formula:
-        return lambda o: True  # only the active company is served
+        return lambda o: o.get("NAME") == bk.c["name"]
     return lambda o: True
 
 
@@ -303,7 +307,7 @@ def export(bk, req, statics):
         return error_envelope("Unknown collection type '%s'" % typ)
     for f in (coll.findtext("FILTER") or "").split(","):
         if f.strip() in systems:
-            objs = list(filter(keep(systems[f.strip()].text or ""), objs))
+            objs = list(filter(keep(systems[f.strip()].text or "", bk), objs))
     if kind == "collection":
         # The name is the object's attribute; each method an element with its type; DESC holds CMPINFO.
         out = ["   <COLLECTION>"]
@@ -410,7 +414,7 @@ def import_ledger(bk, el):
 def import_data(bk, req):
     company = req.findtext("BODY/IMPORTDATA/REQUESTDESC/STATICVARIABLES/SVCURRENTCOMPANY")
     errors, created, altered, last_vch, last_mid = [], 0, 0, 0, 0
-    if company is not None and company.strip().lower() != bk.c["name"].lower():
+    if bk.d is None:
         errors.append("Could not set 'SVCurrentCompany' to '%s'." % company.strip())
     else:
         for msg in req.findall("BODY/IMPORTDATA/REQUESTDATA/TALLYMESSAGE"):
@@ -441,20 +445,20 @@ def answer(state_dir, body):
         return UNKNOWN
     what = req.findtext("HEADER/TALLYREQUEST", "").strip().lower()
     with LOCK:
-        bk = Books(load(state_dir))
-        bk.changed = False
         if what.startswith("import"):
+            bk = Books(load(state_dir), req.findtext("BODY/IMPORTDATA/REQUESTDESC/STATICVARIABLES/SVCURRENTCOMPANY"))
             reply = import_data(bk, req)
         elif what.startswith("export"):
             statics = {e.tag: (e.text or "").strip() for e in req.findall("BODY/DESC/STATICVARIABLES/*")}
             company = statics.get("SVCURRENTCOMPANY")
-            if company and company.lower() != bk.c["name"].lower():
+            bk = Books(load(state_dir), company)
+            if bk.d is None:
                 return error_envelope("Could not set 'SVCurrentCompany' to '%s'." % company)
             reply = export(bk, req, statics)
         else:
             return UNKNOWN
         if bk.changed:
-            save(state_dir, bk.d)
+            save(state_dir, bk.all)
         return reply
 
 
@@ -492,6 +496,7 @@ def main():
     ap.add_argument("guid", nargs="?")
     ap.add_argument("--port", type=int, default=9000)
     ap.add_argument("--state", default=os.path.join(os.path.expanduser("~"), ".tally-stub"))
+    ap.add_argument("--company")
     a = ap.parse_intermixed_args()
     if a.command == "serve":
         load(a.state)
@@ -500,7 +505,9 @@ def main():
         print("Tally stand-in on http://127.0.0.1:%d, state in %s" % (a.port, a.state), flush=True)
         srv.serve_forever()
     with LOCK:
-        bk = Books(load(a.state))
+        bk = Books(load(a.state), a.company)
+        if bk.d is None:
+            sys.exit("no company named %s" % a.company)
         if a.command == "vouchers":
             for v in bk.d["vouchers"]:
                 print(bk.guid(v["id"]), v["date"], v["type"], v["no"], v["alt"], sep="\t")
@@ -509,7 +516,7 @@ def main():
         if len(left) == len(bk.d["vouchers"]):
             sys.exit("no voucher with guid %s" % a.guid)
         bk.d["vouchers"] = left
-        save(a.state, bk.d)
+        save(a.state, bk.all)
         print("deleted", a.guid)
 
 

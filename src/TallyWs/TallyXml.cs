@@ -135,13 +135,14 @@ namespace BrariVia.TallyWs {
                     alterId = long.Parse (alterId, NumberStyles.Integer, CultureInfo.InvariantCulture).ToString (CultureInfo.InvariantCulture);
 
                     // REPLACE deletes any row with a clashing unique key and inserts a fresh one,
-                    // so selected is reset to 1.
+                    // so selected is set again: 1 for a company with no years yet or a ticked
+                    // year, 0 for one whose years are all unticked.
                     strSql = ("replace into company" +
                                 "(machine_id,guid,alterid,name,starttime_from,books_from,ending_at,lastvoucher_date,thisyear_begin" +
                                 ",cheque_name,contact_name,contact_phone,contact_email,website,address1,address2,address3,state,pincode,country,incometax_no,comp_code,destination,inTally,selected)" +
                                 " values (" + Globals.mId + ",'" + SqlText (compGUID) + "'," + alterId + ",'" + SqlText (compName) + "', '" + SqlText (startTime) + "','" + SqlText (strBooksFrom) + "','" + SqlText (endBooksAt) + "'" +
                                 ",'" + SqlText (fVoucherDate) + "','" + SqlText (thisYearFrom) + "','" + SqlText (chequeName) + "','" + SqlText (contName) + "','" + SqlText (contPhone) + "','" + SqlText (contEmail) + "','" + SqlText (website) + "'" +
-                                ",'" + SqlText (add1) + "','" + SqlText (add2) + "','" + SqlText (add3) + "','" + SqlText (state) + "','" + SqlText (pincode) + "','" + SqlText (country) + "','" + SqlText (incTaxNo) + "','" + SqlText (compNumber) + "','" + SqlText (destPath) + "',1,1)");
+                                ",'" + SqlText (add1) + "','" + SqlText (add2) + "','" + SqlText (add3) + "','" + SqlText (state) + "','" + SqlText (pincode) + "','" + SqlText (country) + "','" + SqlText (incTaxNo) + "','" + SqlText (compNumber) + "','" + SqlText (destPath) + "',1,(select count(*) = 0 or max(selected) = 1 from company_finyear where comp_id = '" + SqlText (compGUID) + "'))");
                     Globals.db.ExecuteNonQuery (strSql);
                     CreateFinanialYears (compGUID, strBooksFrom, endBooksAt);
                     UpdateCompanyGST (compGUID, compName);

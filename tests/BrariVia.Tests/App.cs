@@ -85,7 +85,8 @@ namespace BrariVia.Tests
     /// </summary>
     public class App : IDisposable
     {
-        public const string CompanyGuid = "6c1f2a9e-3b7d-4c21-9a55-0d2e8f4b7a13";   // the Tally stand-in's company
+        public const string CompanyGuid = "6c1f2a9e-3b7d-4c21-9a55-0d2e8f4b7a13";   // the Tally stand-in's current company
+        public const string SecondGuid = "a83d5c10-7e42-4f9b-b6d1-2c9e04f7a581";    // its other one, Nilgiri Tea Estates
         public static readonly string Repo = FindRepo();
         public readonly string Root = Path.Combine(Path.GetTempPath(), "brarivia-tests-" + Process.GetCurrentProcess().Id);
         public readonly StandIn Tally, Cloud;
@@ -232,8 +233,8 @@ namespace BrariVia.Tests
 
         public int CloudRequests() => CloudDb("select id from requests where status='SUCCESS'").Rows.Count;
 
-        public List<string> TallyVouchers() =>
-            Tally.Cli("vouchers").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+        public List<string> TallyVouchers(string company = null) =>
+            Tally.Cli(company == null ? new[] { "vouchers" } : new[] { "vouchers", "--company", company }).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
         /// <summary>Brings the main window back from the tray or from a test that hid it.</summary>
         public void Show() => Ui(() =>

@@ -72,10 +72,8 @@ namespace BrariVia.Tests
         public void J3_CompanyTreeListsTheYearsAndKeepsAnUntickedYear()
         {
             app.Click("btnRefresh");
-            TreeNode company = app.Ui(() => app.Get<TreeView>("tvCompany").Nodes.Cast<TreeNode>().Single());
-            Assert.Equal("Brari Traders", app.Ui(() => company.Text));
-            Assert.Equal(App.CompanyGuid, app.Ui(() => company.Tag));
-            Assert.Equal(new[] { "2023-2024", "2024-2025" }, app.Ui(() => company.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()));
+            Assert.Equal(new[] { "Brari Traders " + App.CompanyGuid + ": 2023-2024 2024-2025", "Nilgiri Tea Estates " + App.SecondGuid + ": 2024-2025 2025-2026" },
+                app.Ui(() => app.Get<TreeView>("tvCompany").Nodes.Cast<TreeNode>().Select(c => c.Text + " " + c.Tag + ": " + string.Join(" ", c.Nodes.Cast<TreeNode>().Select(n => n.Text))).ToArray()));
             try
             {
                 Tick("2023-2024", false);
@@ -88,14 +86,32 @@ namespace BrariVia.Tests
                 Tick("2023-2024", true);
             }
             Assert.Equal(new[] { true, true }, Years().Select(n => n.Checked).ToArray());
+
+            // An unticked company keeps its years unticked and stays out of the sync.
+            try
+            {
+                Tick(null, false, 1);
+                app.Click("btnRefresh");
+                Assert.False(app.Ui(() => app.Get<TreeView>("tvCompany").Nodes[1].Checked));
+                Assert.Equal(new[] { false, false }, Years(1).Select(n => n.Checked).ToArray());
+                Assert.StartsWith("Status : Sync Completed", app.Sync());
+                // The company list (companies and their years) goes up whole; tables only for the ticked one.
+                Assert.Contains(app.LastUpload(), s => s.Contains(App.CompanyGuid) && !s.StartsWith("insert into company"));
+                Assert.DoesNotContain(app.LastUpload(), s => s.Contains(App.SecondGuid) && !s.StartsWith("insert into company"));
+            }
+            finally
+            {
+                Tick(null, true, 1);
+            }
         }
 
-        private TreeNode[] Years() => app.Ui(() => app.Get<TreeView>("tvCompany").Nodes[0].Nodes.Cast<TreeNode>().ToArray());
+        private TreeNode[] Years(int company = 0) => app.Ui(() => app.Get<TreeView>("tvCompany").Nodes[company].Nodes.Cast<TreeNode>().ToArray());
 
-        /// <summary>Ticks or unticks a year as a mouse click does (mono's TreeView marks the reason first).</summary>
-        private void Tick(string year, bool check) => app.Ui(() =>
+        /// <summary>Ticks or unticks a year (or with none, the company) as a mouse click does (mono's TreeView marks the reason first).</summary>
+        private void Tick(string year, bool check, int company = 0) => app.Ui(() =>
         {
-            TreeNode node = app.Get<TreeView>("tvCompany").Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == year);
+            TreeNode node = app.Get<TreeView>("tvCompany").Nodes[company];
+            node = year == null ? node : node.Nodes.Cast<TreeNode>().Single(n => n.Text == year);
             typeof(TreeNode).GetField("check_reason", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(node, TreeViewAction.ByMouse);
             node.Checked = check;
         });
@@ -110,9 +126,12 @@ namespace BrariVia.Tests
             Assert.StartsWith("Status : Sync Completed", app.Sync());
 
             Assert.Equal(before + 1, app.CloudRequests());
-            var tallyGuids = app.TallyVouchers().Select(v => v.Split('\t')[0]).OrderBy(g => g);
-            Assert.Equal(tallyGuids, App.Column(app.MachineDb("select distinct guid from trn_voucher")).OrderBy(g => g));
-            Assert.Equal("Brari Traders", app.MachineDb("select name from company").Rows[0][0]);
+            // Both companies, each voucher under its own company's id (the stand-in's guids start with it).
+            var tallyGuids = app.TallyVouchers().Concat(app.TallyVouchers("Nilgiri Tea Estates")).Select(v => v.Split('\t')[0]).OrderBy(g => g);
+            var cloud = app.MachineDb("select distinct guid, comp_id from trn_voucher").Rows.Cast<DataRow>().ToList();
+            Assert.Equal(tallyGuids, cloud.Select(r => (string)r["guid"]).OrderBy(g => g));
+            Assert.All(cloud, r => Assert.StartsWith((string)r["comp_id"], (string)r["guid"]));
+            Assert.Equal(new object[] { "Brari Traders", "Nilgiri Tea Estates" }, App.Column(app.MachineDb("select name from company order by name")));
         }
 
         [Fact]

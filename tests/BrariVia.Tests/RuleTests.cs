@@ -149,7 +149,7 @@ namespace BrariVia.Tests
                     Globals.TallyPort = port;
                 }
             }
-            Assert.Equal(1, App.Local("select guid from company where inTally=1").Rows.Count);
+            Assert.Equal(2, App.Local("select guid from company where inTally=1").Rows.Count);
         }
 
         /// <summary>A Tally that answers every request with the same text.</summary>

@@ -96,8 +96,9 @@ namespace BrariVia.Tests
                 Assert.Equal(new[] { false, false }, Years(1).Select(n => n.Checked).ToArray());
                 Assert.StartsWith("Status : Sync Completed", app.Sync());
                 // The company list (companies and their years) goes up whole; tables only for the ticked one.
-                Assert.Contains(app.LastUpload(), s => s.Contains(App.CompanyGuid) && !s.StartsWith("insert into company"));
-                Assert.DoesNotContain(app.LastUpload(), s => s.Contains(App.SecondGuid) && !s.StartsWith("insert into company"));
+                string[] upload = app.LastUpload();
+                Assert.Contains(upload, s => s.Contains(App.CompanyGuid) && !s.StartsWith("insert into company"));
+                Assert.DoesNotContain(upload, s => s.Contains(App.SecondGuid) && !s.StartsWith("insert into company"));
             }
             finally
             {

@@ -468,6 +468,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(200)
         self.send_header("Content-Type", "text/xml; charset=" + charset)
         self.send_header("Content-Length", str(len(data)))
+        self.send_header("Connection", "close")  # as HTTP/1.0 implies; unsaid, mono's client under load sends a request on the closing connection
         self.end_headers()
         self.wfile.write(data)
 

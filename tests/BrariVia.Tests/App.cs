@@ -190,13 +190,14 @@ namespace BrariVia.Tests
             target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).Invoke(target, args);
 
         /// <summary>
-        /// The state every test starts from: the main window shown, no sync running, the
+        /// The state every test starts from: the main window shown, no sync running and its
+        /// buttons back (a phone entry's sync keeps them off until its loop sees the end), the
         /// companies loaded.
         /// </summary>
         public void Ready()
         {
             Show();
-            Assert.True(WaitFor(() => !Globals.isTallySyncing, 120), "a sync is still running");
+            Assert.True(WaitFor(() => !Globals.isTallySyncing && Ui(() => Get<Button>("btnStart").Enabled), 120), "a sync is still running");
             if (Local("select guid from company where inTally=1").Rows.Count == 0)
             {
                 Click("btnRefresh");

@@ -234,6 +234,13 @@ namespace BrariVia.Tests
 
         public int CloudRequests() => CloudDb("select id from requests where status='SUCCESS'").Rows.Count;
 
+        /// <summary>Queues a phone's voucher for Brari Traders in the cloud stand-in; gives the entry's id.</summary>
+        public string AddEntry(Newtonsoft.Json.Linq.JObject voucher)
+        {
+            voucher.Remove("id");
+            return Cloud.Cli("add-entry", "--machine", Globals.mId.ToString(), "--company", "Brari Traders", "--type", "voucher", "--json", voucher.ToString(Newtonsoft.Json.Formatting.None)).Trim();
+        }
+
         public List<string> TallyVouchers(string company = null) =>
             Tally.Cli(company == null ? new[] { "vouchers" } : new[] { "vouchers", "--company", company }).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
@@ -272,6 +279,9 @@ namespace BrariVia.Tests
             });
 
         public static bool IsMessageBox(Form f) => f.GetType().Name == "MessageBoxForm";
+
+        /// <summary>Waits for a message box, presses its OK and gives back its text.</summary>
+        public System.Threading.Tasks.Task<string> AnswerMessageBox() => Answer(IsMessageBox, f => { string text = MessageText(f); Press(f, "OK"); return text; });
 
         /// <summary>Clicks the button with this text somewhere on the form.</summary>
         public static void Press(Control parent, string text)

@@ -299,7 +299,7 @@ namespace BrariVia.Tests
             Assert.NotEqual(0, Convert.ToInt32(App.Local("select count(*) from client_comp_permissions where client_id=" + id).Rows[0][0]));
             app.Ready();
 
-            var confirm = app.Answer(App.IsMessageBox, f => { string text = App.MessageText(f); App.Press(f, "OK"); return text; });
+            var confirm = app.AnswerMessageBox();
             app.Post(() => App.CallPrivate(grid, "OnCellContentClick", new DataGridViewCellEventArgs(4, row())));
             Assert.StartsWith("Remove user Asha-Pixel 7.", confirm.Result);
             Assert.True(App.WaitFor(() => UserStatus(id) == "BLOCKED", 15), "the cloud user stayed " + UserStatus(id));
@@ -312,9 +312,7 @@ namespace BrariVia.Tests
         public void J9_PhoneEntryReachesTallyAndItsStatusTheCloud()
         {
             string number = "P-" + Environment.TickCount;
-            var entry = Receipt(number, "Acme Retail");
-            entry.Remove("id");
-            string id = app.Cloud.Cli("add-entry", "--machine", Globals.mId.ToString(), "--company", "Brari Traders", "--type", "voucher", "--json", entry.ToString(Newtonsoft.Json.Formatting.None)).Trim();
+            string id = app.AddEntry(Receipt(number, "Acme Retail"));
             int before = app.CloudRequests(), acks = Acks();
 
             app.Click("btnTray");   // the phone's entries are taken while the window sits in the tray
@@ -349,7 +347,7 @@ namespace BrariVia.Tests
             try
             {
                 var confirm = app.Answer(f => f is frmDeleteDialog, f => { App.Press(f, "Delete all"); return true; });
-                var done = app.Answer(App.IsMessageBox, f => { string text = App.MessageText(f); App.Press(f, "OK"); return text; });
+                var done = app.AnswerMessageBox();
                 app.Post(() => app.Get<Button>("btnClear").PerformClick());
                 Assert.True(confirm.Result, "frmDeleteDialog did not open");
                 Assert.StartsWith("Data deleted successfully", done.Result);

@@ -189,7 +189,7 @@ namespace BrariVia.Tests
         {
             int vouchers = app.TallyVouchers().Count;
             var voucher = JobTests.Receipt("L-" + Environment.TickCount, "No Such Ledger");
-            string id = AddEntry(voucher);
+            string id = app.AddEntry(voucher);
 
             InsertVouchers(id, voucher);
 
@@ -208,19 +208,13 @@ namespace BrariVia.Tests
         {
             string number = "S-" + Environment.TickCount;
             var voucher = JobTests.Receipt(number, "Acme Retail");
-            string id = AddEntry(voucher);
+            string id = app.AddEntry(voucher);
             Globals.db.ExecuteNonQuery("insert into data_entry(req_id,req_type,status,status_desc) values (" + id + ",'VOUCHER',2,'FAIL,stored earlier')");
 
             InsertVouchers(id, voucher);
 
             Assert.Equal(("2", "FAIL,stored earlier"), Entry(id));
             Assert.DoesNotContain(app.TallyVouchers(), v => v.Split('\t')[3] == number);
-        }
-
-        private string AddEntry(JObject voucher)
-        {
-            voucher.Remove("id");
-            return app.Cloud.Cli("add-entry", "--machine", Globals.mId.ToString(), "--company", "Brari Traders", "--type", "voucher", "--json", voucher.ToString(Formatting.None)).Trim();
         }
 
         /// <summary>Hands frmMain one voucher as desktop/check-for-data-entry gives it.</summary>
@@ -298,7 +292,7 @@ namespace BrariVia.Tests
             try
             {
                 app.Ui(() => { app.Get<TextBox>("txtHost").Text = host; app.Get<TextBox>("txtPort").Text = port; });
-                var box = app.Answer(App.IsMessageBox, f => { string text = App.MessageText(f); App.Press(f, "OK"); return text; });
+                var box = app.AnswerMessageBox();
                 app.Post(() => app.Get<Button>("btnSettings").PerformClick());
                 Assert.Equal(message, box.Result);
                 Assert.Equal("Save", app.Text("btnSettings"));

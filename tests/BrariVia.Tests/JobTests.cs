@@ -276,7 +276,7 @@ namespace BrariVia.Tests
             Assert.Equal(Globals.enckey, (string)qr["key"]);
             Assert.Equal(Globals.nlmUser.NLM.GetInternetIP(), (string)qr["ipAddress"]);
             Assert.Equal(qr["ipAddress"].ToString(), app.CloudDb("select ip from machines").Rows[0][0]);
-            string decoded = app.Ui(() => new ZXing.BarcodeReader().Decode((Bitmap)picture.Image).Text);
+            string decoded = app.Ui(() => new ZXing.BarcodeReader { Options = { PureBarcode = true } }.Decode((Bitmap)picture.Image).Text);
             Assert.Equal(Globals.qrCodeStr, decoded);
             Assert.Same(app.Ui(() => picture.Image), app.Ui(() => App.Find<PictureBox>(new frmQRDialog()).Single().Image));
         }

@@ -38,13 +38,13 @@ namespace BrariVia
             {
                 Globals.ApiServerUrl = "https://apiv2.service.example/";
                 Globals.sProtocol = "HTTPS";
-                Globals.basicAuth = "<BASIC_AUTH_TOKEN>";
+                Globals.basicAuth = System.Configuration.ConfigurationManager.AppSettings["BasicAuth"];
             }
             else if (Globals.env.Equals("development"))
             {
                 Globals.ApiServerUrl = "https://api3.service.example/";
                 Globals.sProtocol = "HTTPS";
-                Globals.basicAuth = "<BASIC_AUTH_TOKEN>";
+                Globals.basicAuth = System.Configuration.ConfigurationManager.AppSettings["BasicAuth"];
             }
             // The API server address in App.config takes the place of the one the env block names.
             Globals.ApiServerUrl = System.Configuration.ConfigurationManager.AppSettings["ApiServerUrl"] ?? Globals.ApiServerUrl;
@@ -62,8 +62,8 @@ namespace BrariVia
                 AnalyzeWithDoctorDump = false,
                 SmtpHost = "email-smtp.ap-south-1.amazonaws.com",
                 Port = 587,
-                UserName = "<SMTP_USERNAME>",
-                Password = "<SMTP_PASSWORD>",
+                UserName = System.Configuration.ConfigurationManager.AppSettings["SmtpUserName"],
+                Password = System.Configuration.ConfigurationManager.AppSettings["SmtpPassword"],
                 EnableSSL = true,
                 FromEmail = "noreply@service.example",
                 CaptureScreen = true,

@@ -95,6 +95,11 @@ namespace BrariVia
             catch (System.Exception ex)
             {
                 Globals.writeLog("ExecuteDBScripts", strJson + ", command = " + command + ", Exception = " + ex.ToString());
+                if (asTransaction && !cnn.AutoCommit)
+                {
+                    using (var rollback = new SQLiteCommand("ROLLBACK", cnn)) { rollback.ExecuteNonQuery(); }
+                }
+                throw;
             }
         }
         public void ExportDatabase(string destination)
@@ -128,10 +133,11 @@ namespace BrariVia
                 {
                     OpenDatabase();
                 }
-                SQLiteCommand mycommand = new SQLiteCommand(cnn) { CommandText = sql };
-                SQLiteDataReader reader = mycommand.ExecuteReader();
-                dt.Load(reader);
-                reader.Close();
+                using (SQLiteCommand mycommand = new SQLiteCommand(cnn) { CommandText = sql })
+                using (SQLiteDataReader reader = mycommand.ExecuteReader())
+                {
+                    dt.Load(reader);
+                }
             }
             catch (Exception e)
             {
@@ -188,9 +194,11 @@ namespace BrariVia
                 }
                 else
                 {
-                    SQLiteCommand myCommand = new SQLiteCommand(cnn);
-                    myCommand.CommandText = sql;
-                    myCommand.ExecuteNonQuery();
+                    using (SQLiteCommand myCommand = new SQLiteCommand(cnn))
+                    {
+                        myCommand.CommandText = sql;
+                        myCommand.ExecuteNonQuery();
+                    }
                     return cnn.LastInsertRowId;
                 }
             }
@@ -213,9 +221,12 @@ namespace BrariVia
                 {
                     OpenDatabase();
                 }
-                SQLiteCommand myCommand = new SQLiteCommand(cnn);
-                myCommand.CommandText = sql;
-                object value = myCommand.ExecuteScalar();
+                object value;
+                using (SQLiteCommand myCommand = new SQLiteCommand(cnn))
+                {
+                    myCommand.CommandText = sql;
+                    value = myCommand.ExecuteScalar();
+                }
                 if (value != null)
                 {
                     return value.ToString();

@@ -104,15 +104,18 @@ namespace BrariVia
 						this.UpdateDE(int.Parse(jsonData.data[i].quotation[j].id.Value.ToString()), "QUOTATION", status, errorMessage);
 					}
 				}
-				this.isBusy = false;
-				this.lblDataEntry.Visible = false;
-				this.showDataEntry = false;
 			}
 			catch (Exception exc)
 			{
 				// An exception stops all remaining requests. Requests handled before it keep their
 				// stored rows.
 				Globals.writeLog("InsertVouchers", "Exception = " + exc.ToString());
+			}
+			finally
+			{
+				this.isBusy = false;
+				this.lblDataEntry.Visible = false;
+				this.showDataEntry = false;
 			}
 		}
 	} 

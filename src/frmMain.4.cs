@@ -680,24 +680,25 @@ namespace BrariVia
             if (result == DialogResult.OK && savedialog.FileName != "")
             {
                 // Saves the Image via a FileStream created by the OpenFile method.
-                System.IO.FileStream fs = (System.IO.FileStream)savedialog.OpenFile();
-                // Saves the Image in the appropriate ImageFormat based upon the
-                // File type selected in the dialog box.
-                switch (savedialog.FilterIndex)
+                using (System.IO.FileStream fs = (System.IO.FileStream)savedialog.OpenFile())
                 {
-                    case 1:
-                        picQrCode.Image.Save(fs, System.Drawing.Imaging.ImageFormat.Jpeg);
-                        break;
+                    // Saves the Image in the appropriate ImageFormat based upon the
+                    // File type selected in the dialog box.
+                    switch (savedialog.FilterIndex)
+                    {
+                        case 1:
+                            picQrCode.Image.Save(fs, System.Drawing.Imaging.ImageFormat.Jpeg);
+                            break;
 
-                    case 2:
-                        picQrCode.Image.Save(fs, System.Drawing.Imaging.ImageFormat.Bmp);
-                        break;
+                        case 2:
+                            picQrCode.Image.Save(fs, System.Drawing.Imaging.ImageFormat.Bmp);
+                            break;
 
-                    case 3:
-                        picQrCode.Image.Save(fs, System.Drawing.Imaging.ImageFormat.Gif);
-                        break;
+                        case 3:
+                            picQrCode.Image.Save(fs, System.Drawing.Imaging.ImageFormat.Gif);
+                            break;
+                    }
                 }
-                fs.Close();
             }
         }
 

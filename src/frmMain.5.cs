@@ -17,7 +17,7 @@ namespace BrariVia
     {
         private void UpdateDE(int id,string type, int status, string desc)
         {
-            string body = "{\"machineId\": " + Globals.mId +",\"type\": \""+ type + "\",\"id\": " + id + ",\"status\": " + status + ",\"desc\": \"" + desc + "\"}";
+            string body = new JObject { ["machineId"] = Globals.mId, ["type"] = type, ["id"] = id, ["status"] = status, ["desc"] = desc }.ToString();
             Task<string> resp = Task.Run(async () => await Globals.PostApi("desktop/update-data-entries", body).ConfigureAwait(false));
             resp.Wait();
         }

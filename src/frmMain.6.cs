@@ -156,8 +156,11 @@ namespace BrariVia
             }
             catch (Exception ex)
             {
-                // Errors are only logged; the caller sees a normal completion.
+                // An error is shown as a failed sync, and a new SQL file is opened for the next one.
                 Globals.writeLog("RecursiveDriveUpload", ex.ToString());
+                Globals.OpenSqlFile();
+                this.isBusy = false;
+                updatePG("Status : Data Sync Failed, Please ensure internet is connected.", Color.Red, 0, Color.Black);
             }
         }
 

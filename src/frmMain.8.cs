@@ -232,10 +232,11 @@ namespace BrariVia
             {
                 Uri requestUri = new Uri(@"http://" + TallyHost + ":" + TallyPort);
                 var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, requestUri);
-                if (Task.Run(async () =>
+                using (var response = Task.Run(async () =>
                 {
                     return await httpClient.SendAsync(httpRequestMessage).ConfigureAwait(false);
-                }).Result.ToString().ToUpper().Contains("OK"))
+                }).Result)
+                if (response.ToString().ToUpper().Contains("OK"))
                 {
                     returnValue = true;
                 }
@@ -389,16 +390,15 @@ namespace BrariVia
 
         public static string stripNonValidXMLCharacters(string s)
         {
-            StringBuilder outPut = new StringBuilder(s.Length, s.Length); //Output string with exact length required
-            char c; //Temp varible for hold single char
-
-            char[] chars = s.ToCharArray();  //Input a char array
-
-
             if (string.IsNullOrEmpty(s))
             {
                 return string.Empty;
             }
+
+            StringBuilder outPut = new StringBuilder(s.Length, s.Length); //Output string with exact length required
+            char c; //Temp varible for hold single char
+
+            char[] chars = s.ToCharArray();  //Input a char array
 
             //Loop char array till all char checked
             for (int i = 0; i < chars.Length; i++)
@@ -412,7 +412,7 @@ namespace BrariVia
                      c == 0xD ||
                      (c >= 0x20 && c <= 0xD7FF) ||
                      (c >= 0xE000 && c <= 0xFFFD) ||
-                     (c >= 0x10000 && c <= 0x10FFFF)))
+                     char.IsSurrogatePair(s, i) || (i > 0 && char.IsSurrogatePair(s, i - 1))))
                 {
                     //Include Character as valid char into Output string
                     outPut.Append(c);

@@ -33,6 +33,7 @@ namespace BrariVia
         private bool isCompanyLoaded;
         private DateTime nextStartTime;
         private bool isBusy;  // this is used to block continuous clicks on export/import buttons    
+        private Task tallySyncTask = Task.CompletedTask;  // the company syncTally is running on txl
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.SplitContainer splitContainer1;
         private System.Windows.Forms.Panel pnlSettings;
@@ -202,7 +203,7 @@ namespace BrariVia
             }
 
             // A second click while syncing only clears the flag. The running company finishes, and
-            // StartTallySchedule stops before the next one.
+            // StartTallySchedule stops before the next one; a new start waits for it.
             if (Globals.isTallySyncing)
             {
                 isBusy = false;
@@ -227,9 +228,11 @@ namespace BrariVia
             string startdate = "";
             string enddate = "";
             string tsql = "";
+            await tallySyncTask;
+            if (Globals.isTallySyncing) { return; }
             Globals.OpenSqlFile();
 
-            LoadCompany();
+            isCompanyLoaded = LoadCompany();
 
             if (isCompanyLoaded)
             {
@@ -316,17 +319,16 @@ namespace BrariVia
                     // at a time on the shared txl.
                     foreach (DataRow drCompany in dt.Rows)
                     {
-                        // Returning here skips the date restore at 296 and the final steps below.
                         // A Stop click only takes effect between companies.
-                        if (!Globals.isTallySyncing) { return; }
+                        if (!Globals.isTallySyncing) { break; }
                         Application.DoEvents();
                         lblStatus.Text = "Status : Extracting Master data of " + drCompany["name"].ToString();
-                        await Task.Run(() => txl.syncTally(drCompany["guid"].ToString(), drCompany["name"].ToString(), isAutoSync,
-                            isDelete, isUpdate, progressTally));
+                        await (tallySyncTask = Task.Run(() => txl.syncTally(drCompany["guid"].ToString(), drCompany["name"].ToString(), isAutoSync,
+                            isDelete, isUpdate, progressTally)));
                     }
                     txl.ChangeDate(cmpName, startdate, enddate); // To revert back to Original Date.
 
-                    if (!Globals.isTallySyncing) { return; }
+                    if (!Globals.isTallySyncing) { Globals.tasksToWait.Clear(); return; }
 
                     updatePG("Status : Data extraction completed, Preparing data for syncing.", Color.Black, 10, Color.Black);
                     // This waits for every task queued in Globals.tasksToWait. The list is then
@@ -574,8 +576,10 @@ namespace BrariVia
 
             // The text is trimmed before encoding, and the 400x400 result is copied into a new
             // Bitmap for the picture box.
-            System.Drawing.Bitmap bitmap = new Bitmap(writer2.Write(qrText.Trim()));
-            picQrCode.Image = bitmap;
+            using (System.Drawing.Bitmap code = writer2.Write(qrText.Trim()))
+            {
+                picQrCode.Image = new Bitmap(code);
+            }
 
         }
 

@@ -54,17 +54,9 @@ class Fail(Exception):
 
 
 def parse(raw):
-    """JSON body -> dict with lower-cased keys; {"data":{...}} is unwrapped. Bodies the desktop
-    builds by string concatenation may be invalid JSON (quotes or backslashes in a message), so
-    a failed parse falls back to picking "key": value pairs out of the text."""
-    text = raw.decode('utf-8', 'replace').lstrip('\ufeff')
-    try:
-        obj = json.loads(text, strict=False)
-    except ValueError:
-        obj = {}
-        pat = r'"(\w+)"\s*:\s*(?:"(.*?)"(?=\s*(?:,\s*"\w+"\s*:|\}))|([^,{}"\s]+))'
-        for m in re.finditer(pat, text, re.S):
-            obj[m.group(1)] = m.group(2) if m.group(3) is None else m.group(3)
+    """JSON body -> dict with lower-cased keys; {"data":{...}} is unwrapped. A body that is not
+    JSON is refused, as the API refuses it."""
+    obj = json.loads(raw.decode('utf-8', 'replace').lstrip('\ufeff'), strict=False)
     if not isinstance(obj, dict):
         return {}
     if isinstance(obj.get('data'), dict):

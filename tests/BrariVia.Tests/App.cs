@@ -65,7 +65,7 @@ namespace BrariVia.Tests
         /// <summary>Runs one of the stand-in's tester commands and gives what it printed.</summary>
         public string Cli(params string[] args)
         {
-            var info = new ProcessStartInfo("python3", $"\"{Script}\" " + string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""))
+            var info = new ProcessStartInfo("python3", $"\"{Script}\" " + string.Join(" ", args.Select(a => "\"" + System.Text.RegularExpressions.Regex.Replace(a, "(\\\\*)\"", "$1$1\\\"") + "\""))
                 + $" --state \"{State}\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(info))

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BrariVia.TallyWs;
@@ -188,13 +189,13 @@ namespace BrariVia.Tests
         public void TallyLineErrorIsStoredAndReportedAsFail()
         {
             int vouchers = app.TallyVouchers().Count;
-            var voucher = JobTests.Receipt("L-" + Environment.TickCount, "No Such Ledger");
+            var voucher = JobTests.Receipt("L-" + Environment.TickCount, "No \"Such\" Ledger");
             string id = app.AddEntry(voucher);
 
             InsertVouchers(id, voucher);
 
             // Tally's reason; its quotes come doubled (ExecuteXml doubles them for SQL).
-            const string fail = "^FAIL,Ledger '+No Such Ledger'+ does not exist!$";
+            const string fail = "^FAIL,Ledger '+No \"Such\" Ledger'+ does not exist!$";
             Assert.Equal("2", Entry(id).Item1);
             Assert.Matches(fail, Entry(id).Item2);
             var stored = App.Local("select status, status_desc from data_entry where req_type='VOUCHER' and req_id=" + id).Rows[0];
@@ -276,6 +277,47 @@ namespace BrariVia.Tests
                 // (Without one, "Data Sync Failed" can be overwritten by a late progress report.)
                 Assert.StartsWith("Status : Sync Completed", app.Text("lblStatus"));
             }
+        }
+
+        [Fact]
+        public void MalformedUploadReplyIsShownAsAFailureAndANewScriptOpened()
+        {
+            string api = Globals.ApiServerUrl;
+            using (var cloud = new FakeTally("{}"))   // a cloud that answers the upload without a status
+            {
+                Globals.ApiServerUrl = $"http://127.0.0.1:{cloud.Port}/";
+                Globals.isTallySyncing = true;
+                try
+                {
+                    Assert.True(app.Ui(() => app.Main.RecursiveDriveUpload(1, true)).Wait(60000));
+                }
+                finally
+                {
+                    Globals.ApiServerUrl = api;
+                    Globals.isTallySyncing = false;
+                }
+            }
+            Assert.StartsWith("Status : Data Sync Failed", app.Text("lblStatus"));
+            Assert.True(File.Exists(Globals.SqlFileName), "no script was opened for the next sync");
+        }
+
+        [Fact]
+        public void SyncLoadsTheCompaniesThatTheStartCouldNot()
+        {
+            // As after a start while Tally was closed.
+            typeof(frmMain).GetField("isCompanyLoaded", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(app.Main, false);
+            Assert.StartsWith("Status : Sync Completed", app.Sync());
+        }
+
+        [Fact]
+        public void StartAfterStopWaitsForTheStoppedCompany()
+        {
+            int before = app.CloudRequests();
+            app.Sync(false);
+            app.Ui(() => { app.Get<Button>("btnStart").PerformClick(); app.Get<Button>("btnStart").PerformClick(); });   // Stop, then Start again
+            Assert.True(App.WaitFor(() => app.Text("lblStatus").StartsWith("Status : Sync Completed"), 120), "no sync completed: " + app.Text("lblStatus"));
+            Thread.Sleep(3000);   // a second run, had one started, ends too
+            Assert.Equal(before + 1, app.CloudRequests());
         }
 
         [Theory]

@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
@@ -43,7 +44,7 @@ namespace BrariVia.TallyWs
                 {
                     numString = numString.Substring(0, numString.Length - 1);
                 }
-                returnD = numString == "" ? 0 : double.Parse(numString);
+                returnD = numString == "" ? 0 : double.Parse(numString, CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -76,7 +77,7 @@ namespace BrariVia.TallyWs
         {
             try
             {
-                return ds.Tables[tableName].Rows[index][1].ToString().Trim().Replace("'", "''").Replace("\\", "").Replace("\r\n", "").Replace("ñ", "");
+                return ds.Tables[tableName].Rows[index][1].ToString().Trim().Replace("\\", "").Replace("\r\n", "").Replace("ñ", "");
             }
             catch
             {
@@ -94,7 +95,7 @@ namespace BrariVia.TallyWs
 
         public Task syncTally(string compId, string compName, bool isAutoSync, bool isDelete, bool isUpdate, IProgress<string> progress)
         {
-            Task.Delay(1000);
+            Task.Delay(1000).Wait();
             int progressValue = 20;
             bool autoVoucher = false;
             string type;
@@ -189,10 +190,10 @@ namespace BrariVia.TallyWs
             progressValue += 10;
             progress.Report("," + progressValue);
             DataTable dt = Globals.db.GetDataTable(@"select cf.finyear_id,cf.name,cf.year_start,cf.year_end from company_finyear cf join company c on cf.comp_id = c.guid where c.guid = '" + compKey + "' and cf.selected = 1 and c.inTally = 1 order by cf.id");
-            // Sixty percent of the bar is split between the years with integer division, so
-            // Rows.Count must not be zero. With 7 years each adds 8, and the bar reaches 86 before
-            // the final 100.
-            int partProgress = 60 / dt.Rows.Count;
+            // Sixty percent of the bar is split between the years with integer division; a company
+            // with no selected year adds nothing. With 7 years each adds 8, and the bar reaches 86
+            // before the final 100.
+            int partProgress = 60 / Math.Max(1, dt.Rows.Count);
             foreach (DataRow dr in dt.Rows)
             {
                 progress.Report("Status: Extracting Transaction data of " + compName + " - " + dr["name"].ToString() + "," + progressValue);

@@ -40,29 +40,29 @@ namespace BrariVia.TallyWs
                         {
                             var row = dtc.Rows[0];
                             strSql = "update company set alterid=" + row["alterid"].ToString()
-                                + ",name ='" + row["name"].ToString()
-                                + "',starttime_from='" + row["starttime_from"].ToString()
-                                + "',books_from='" + row["books_from"].ToString()
-                                + "',ending_at='" + row["ending_at"].ToString()
-                                + "',lastvoucher_date='" + row["lastvoucher_date"].ToString()
-                                + "',thisyear_begin='" + row["thisyear_begin"].ToString()
-                                + "',cheque_name='" + row["cheque_name"].ToString()
-                                + "',contact_name='" + row["contact_name"].ToString()
-                                + "',contact_phone='" + row["contact_phone"].ToString()
-                                + "',contact_email='" + row["contact_email"].ToString()
-                                + "',website='" + row["website"].ToString()
-                                + "',address1='" + row["address1"].ToString()
-                                + "',address2='" + row["address2"].ToString()
-                                + "',address3='" + row["address3"].ToString()
-                                + "',state='" + row["state"].ToString()
-                                + "',pincode='" + row["pincode"].ToString()
-                                + "',country='" + row["country"].ToString()
-                                + "',incometax_no='" + row["incometax_no"].ToString()
-                                + "',gst_no='" + row["gst_no"].ToString()
-                                + "',comp_code='" + row["comp_code"].ToString()
-                                + "',destination='" + row["destination"].ToString()
+                                + ",name ='" + row["name"].ToString().Replace("'", "''")
+                                + "',starttime_from='" + row["starttime_from"].ToString().Replace("'", "''")
+                                + "',books_from='" + row["books_from"].ToString().Replace("'", "''")
+                                + "',ending_at='" + row["ending_at"].ToString().Replace("'", "''")
+                                + "',lastvoucher_date='" + row["lastvoucher_date"].ToString().Replace("'", "''")
+                                + "',thisyear_begin='" + row["thisyear_begin"].ToString().Replace("'", "''")
+                                + "',cheque_name='" + row["cheque_name"].ToString().Replace("'", "''")
+                                + "',contact_name='" + row["contact_name"].ToString().Replace("'", "''")
+                                + "',contact_phone='" + row["contact_phone"].ToString().Replace("'", "''")
+                                + "',contact_email='" + row["contact_email"].ToString().Replace("'", "''")
+                                + "',website='" + row["website"].ToString().Replace("'", "''")
+                                + "',address1='" + row["address1"].ToString().Replace("'", "''")
+                                + "',address2='" + row["address2"].ToString().Replace("'", "''")
+                                + "',address3='" + row["address3"].ToString().Replace("'", "''")
+                                + "',state='" + row["state"].ToString().Replace("'", "''")
+                                + "',pincode='" + row["pincode"].ToString().Replace("'", "''")
+                                + "',country='" + row["country"].ToString().Replace("'", "''")
+                                + "',incometax_no='" + row["incometax_no"].ToString().Replace("'", "''")
+                                + "',gst_no='" + row["gst_no"].ToString().Replace("'", "''")
+                                + "',comp_code='" + row["comp_code"].ToString().Replace("'", "''")
+                                + "',destination='" + row["destination"].ToString().Replace("'", "''")
                                 + "' where machine_id = " + Globals.mId
-                                + " and guid='" + data.data[d].guid.ToString() + "'";
+                                + " and guid='" + data.data[d].guid.ToString().Replace("'", "''") + "'";
                             Globals.writeSql(strSql);
                         }
                         // Finyears
@@ -93,29 +93,29 @@ namespace BrariVia.TallyWs
                 {
                     strSql = "insert into company(machine_id,guid,alterid,name,starttime_from,books_from,ending_at,lastvoucher_date,thisyear_begin,cheque_name,contact_name,contact_phone,contact_email,website,address1,address2,address3,state,pincode,country,incometax_no,gst_no,comp_code,destination,inTally,selected) values ("
                         + Globals.mId + ",'"
-                        + dr["guid"].ToString() + "',"
+                        + dr["guid"].ToString().Replace("'", "''") + "',"
                         + Convert.ToInt32(dr["alterid"].ToString()) + ",'"
-                        + dr["name"].ToString() + "', '"
-                        + dr["starttime_from"].ToString() + "','"
-                        + dr["books_from"].ToString() + "','"
-                        + dr["ending_at"].ToString() + "','"
-                        + dr["lastvoucher_date"].ToString() + "','"
-                        + dr["thisyear_begin"].ToString() + "','"
-                        + dr["cheque_name"].ToString() + "','"
-                        + dr["contact_name"].ToString() + "','"
-                        + dr["contact_phone"].ToString() + "','"
-                        + dr["contact_email"].ToString() + "','"
-                        + dr["website"].ToString() + "','"
-                        + dr["address1"].ToString() + "','"
-                        + dr["address2"].ToString() + "','"
-                        + dr["address3"].ToString() + "','"
-                        + dr["state"].ToString() + "','"
-                        + dr["pincode"].ToString() + "','"
-                        + dr["country"].ToString() + "','"
-                        + dr["incometax_no"].ToString() + "','"
-                        + dr["gst_no"].ToString() + "','"
-                        + dr["comp_code"].ToString() + "','"
-                        + dr["destination"].ToString() + "',1,1)";
+                        + dr["name"].ToString().Replace("'", "''") + "', '"
+                        + dr["starttime_from"].ToString().Replace("'", "''") + "','"
+                        + dr["books_from"].ToString().Replace("'", "''") + "','"
+                        + dr["ending_at"].ToString().Replace("'", "''") + "','"
+                        + dr["lastvoucher_date"].ToString().Replace("'", "''") + "','"
+                        + dr["thisyear_begin"].ToString().Replace("'", "''") + "','"
+                        + dr["cheque_name"].ToString().Replace("'", "''") + "','"
+                        + dr["contact_name"].ToString().Replace("'", "''") + "','"
+                        + dr["contact_phone"].ToString().Replace("'", "''") + "','"
+                        + dr["contact_email"].ToString().Replace("'", "''") + "','"
+                        + dr["website"].ToString().Replace("'", "''") + "','"
+                        + dr["address1"].ToString().Replace("'", "''") + "','"
+                        + dr["address2"].ToString().Replace("'", "''") + "','"
+                        + dr["address3"].ToString().Replace("'", "''") + "','"
+                        + dr["state"].ToString().Replace("'", "''") + "','"
+                        + dr["pincode"].ToString().Replace("'", "''") + "','"
+                        + dr["country"].ToString().Replace("'", "''") + "','"
+                        + dr["incometax_no"].ToString().Replace("'", "''") + "','"
+                        + dr["gst_no"].ToString().Replace("'", "''") + "','"
+                        + dr["comp_code"].ToString().Replace("'", "''") + "','"
+                        + dr["destination"].ToString().Replace("'", "''") + "',1,1)";
                     Globals.writeSql(strSql);
                 }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.Data;
+using System.Globalization;
 using System.Xml;
 using System.Windows.Forms;
 
@@ -118,7 +119,7 @@ namespace BrariVia.TallyWs
             {
                 strXml = Envelope.ChangeDate;
 
-                strXml = strXml.Replace("$$COMPANY_NAME", compName);
+                strXml = strXml.Replace("$$COMPANY_NAME", XmlText(compName));
                 strXml = strXml.Replace("$$FROMDATE", startDate);
                 strXml = strXml.Replace("$$TODATE", endDate);
 
@@ -373,7 +374,7 @@ namespace BrariVia.TallyWs
                         isReserved = getStr(ds.Tables[8].Rows[i]);
                         sortPosition = getStr(ds.Tables[9].Rows[i]);
 
-                        sqlGroup.Append("(" + Globals.mId + ",'" + compId + "','" + sqlText(guid) + "'," + alterId + ",'" + sqlText(name) + "','" + sqlText(parent) + "','" + sqlText(parentName) + "','" + sqlText(primaryGroup) + "','" + sqlText(isRevenue) + "','" + sqlText(isDeemedPositive) + "','" + sqlText(isReserved) + "','" + sqlText(sortPosition) + "'),");
+                        sqlGroup.Append("(" + Globals.mId + ",'" + compId + "','" + guid + "'," + alterId + ",'" + name + "','" + parent + "','" + parentName + "','" + primaryGroup + "','" + isRevenue + "','" + isDeemedPositive + "','" + isReserved + "','" + sortPosition + "'),");
 
                         isUpdated = true;
 
@@ -463,9 +464,9 @@ namespace BrariVia.TallyWs
                     strSql = "insert into mst_ledger(machine_id,comp_id,guid,alterid,name,parent,_parent,alias,is_revenue,is_deemedpositive,opening_balance,description,mailing_name,"
                                     + "mailing_address,mailing_state,mailing_country,mailing_pincode,email,mobile_no,it_pan,gstn,gst_registration_type,gst_supply_type,"
                                     + "gst_duty_head,tax_rate,bank_account_holder,bank_account_number,bank_ifsc,bank_swift,bank_name,bank_branch) "
-                            + "values(" + Globals.mId + ",'" + compId + "','" + sqlText(guid) + "'," + alterId + ",'" + sqlText(name) + "','" + sqlText(parent) + "','" + sqlText(parentName) + "','" + sqlText(alias) + "','" + sqlText(isRevenue) + "','" + sqlText(isDeemedPositive) + "'," + openingBalance + ",'" + sqlText(description) + "','"
+                            + "values(" + Globals.mId + ",'" + compId + "','" + sqlText(guid) + "'," + alterId + ",'" + sqlText(name) + "','" + sqlText(parent) + "','" + sqlText(parentName) + "','" + sqlText(alias) + "','" + sqlText(isRevenue) + "','" + sqlText(isDeemedPositive) + "'," + openingBalance.ToString(CultureInfo.InvariantCulture) + ",'" + sqlText(description) + "','"
                             + sqlText(mailingName) + "','" + sqlText(mailingAddress) + "','" + sqlText(mailingState) + "','" + sqlText(mailingCountry) + "','" + sqlText(mailingPincode) + "','" + sqlText(email) + "','" + sqlText(mobileNo) + "','" + sqlText(itPan) + "','" + sqlText(gstn) + "','" + sqlText(gstRegistrationType) + "','" + sqlText(gstSupplyType) + "',"
-                            + "'" + sqlText(gstDutyHead) + "'," + taxRate + ",'" + sqlText(bankAccHName) + "','" + sqlText(bankAccNumber) + "','" + sqlText(bankIfsc) + "','" + sqlText(bankSwift) + "','" + sqlText(bankName) + "','" + sqlText(bankBranch) + "')";
+                            + "'" + sqlText(gstDutyHead) + "'," + taxRate.ToString(CultureInfo.InvariantCulture) + ",'" + sqlText(bankAccHName) + "','" + sqlText(bankAccNumber) + "','" + sqlText(bankIfsc) + "','" + sqlText(bankSwift) + "','" + sqlText(bankName) + "','" + sqlText(bankBranch) + "')";
 
 
                     Globals.writeSql(strSql);
@@ -509,9 +510,9 @@ namespace BrariVia.TallyWs
                         bankName = getStr(ds.Tables[26].Rows[i]);
                         bankBranch = getStr(ds.Tables[27].Rows[i]);
 
-                        sqlLedger.Append("(" + Globals.mId + ",'" + compId + "','" + sqlText(guid) + "'," + alterId + ",'" + sqlText(name) + "','" + sqlText(parent) + "','" + sqlText(parentName) + "','" + sqlText(alias) + "','" + sqlText(isRevenue) + "','" + sqlText(isDeemedPositive) + "'," + openingBalance + ",'" + sqlText(description) + "','"
-                                                        + sqlText(mailingName) + "','" + sqlText(mailingAddress) + "','" + sqlText(mailingState) + "','" + sqlText(mailingCountry) + "','" + sqlText(mailingPincode) + "','" + sqlText(email) + "','" + sqlText(mobileNo) + "','" + sqlText(itPan) + "','" + sqlText(gstn) + "','" + sqlText(gstRegistrationType) + "','" + sqlText(gstSupplyType) + "',"
-                                                        + "'" + sqlText(gstDutyHead) + "'," + taxRate + ",'" + sqlText(bankAccHName) + "','" + sqlText(bankAccNumber) + "','" + sqlText(bankIfsc) + "','" + sqlText(bankSwift) + "','" + sqlText(bankName) + "','" + sqlText(bankBranch) + "'),");
+                        sqlLedger.Append("(" + Globals.mId + ",'" + compId + "','" + sqlText(guid) + "'," + alterId + ",'" + name + "','" + parent + "','" + parentName + "','" + alias + "','" + isRevenue + "','" + isDeemedPositive + "'," + openingBalance.ToString(CultureInfo.InvariantCulture) + ",'" + description + "','"
+                                                        + mailingName + "','" + mailingAddress + "','" + mailingState + "','" + mailingCountry + "','" + mailingPincode + "','" + email + "','" + mobileNo + "','" + itPan + "','" + gstn + "','" + gstRegistrationType + "','" + gstSupplyType + "',"
+                                                        + "'" + gstDutyHead + "'," + taxRate.ToString(CultureInfo.InvariantCulture) + ",'" + bankAccHName + "','" + bankAccNumber + "','" + bankIfsc + "','" + bankSwift + "','" + bankName + "','" + bankBranch + "'),");
 
                         isUpdated = true;
 
@@ -599,7 +600,7 @@ namespace BrariVia.TallyWs
                         isDeemedPositive = getStr(ds.Tables[6].Rows[i]);
                         affectsStock = getStr(ds.Tables[7].Rows[i]);
 
-                        sqlVchType.Append("(" + Globals.mId + ",'" + compId + "','" + sqlText(guid) + "'," + alterId + ",'" + sqlText(name) + "','" + sqlText(parent) + "','" + sqlText(parentName) + "','" + sqlText(numberingMethod) + "','" + sqlText(isDeemedPositive) + "','" + sqlText(affectsStock) + "'),");
+                        sqlVchType.Append("(" + Globals.mId + ",'" + compId + "','" + sqlText(guid) + "'," + alterId + ",'" + name + "','" + parent + "','" + parentName + "','" + numberingMethod + "','" + isDeemedPositive + "','" + affectsStock + "'),");
 
                         isUpdated = true;
 
@@ -686,7 +687,7 @@ namespace BrariVia.TallyWs
                         additionalUnits = getStr(ds.Tables[6].Rows[i]);
                         conversion = getStr(ds.Tables[7].Rows[i]);
 
-                        sqlUom.Append("(" + Globals.mId + ",'" + compId + "','" + sqlText(guid) + "'," + alterId + ",'" + sqlText(name) + "','" + sqlText(formalName) + "','" + sqlText(isSimpleUnit) + "','" + sqlText(baseUnits) + "','" + sqlText(additionalUnits) + "','" + sqlText(conversion) + "'),");
+                        sqlUom.Append("(" + Globals.mId + ",'" + compId + "','" + sqlText(guid) + "'," + alterId + ",'" + name + "','" + formalName + "','" + isSimpleUnit + "','" + baseUnits + "','" + additionalUnits + "','" + conversion + "'),");
 
                         isUpdated = true;
 

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Net.Http;
 using BrariVia.Properties;
 using System.Data;
+using System.Globalization;
 using System.Xml;
 using Newtonsoft.Json;
 
@@ -104,8 +105,8 @@ namespace BrariVia.TallyWs
 
                         // Every tuple ends in a comma, so three records give
                         // "values(..),(..),(..)," before the trim below.
-                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_guid) + "'," + _alterId + ",'" + sqlLiteral(_name)
-                        + "','" + sqlLiteral(_parent) + "','" + sqlLiteral(_Parent_) + "','" + sqlLiteral(_address) + "'),");
+                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_guid) + "'," + _alterId + ",'" + _name
+                        + "','" + _parent + "','" + _Parent_ + "','" + _address + "'),");
                         // isUpdated is set only once a tuple has been appended, so a reply that
                         // yields no rows leaves it unchanged.
                         isUpdated = true;
@@ -175,8 +176,8 @@ namespace BrariVia.TallyWs
                         string _parent = getStr(ds.Tables[3].Rows[i]);
                         string _Parent_ = getStr(ds.Tables[4].Rows[i]);
 
-                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_guid) + "'," + _alterId + ",'" + sqlLiteral(_name)
-                        + "','" + sqlLiteral(_parent) + "','" + sqlLiteral(_Parent_) + "'),");
+                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_guid) + "'," + _alterId + ",'" + _name
+                        + "','" + _parent + "','" + _Parent_ + "'),");
                         isUpdated = true;
                     }
                     sbStrSql.Remove(sbStrSql.Length - 1, 1);
@@ -236,8 +237,8 @@ namespace BrariVia.TallyWs
 
                     strSql = "insert into mst_stock_item(machine_id,comp_id,finyearId,guid,alterid,name,parent,_parent,alias,uom,_uom,opening_balance,opening_rate,opening_value,gst_nature_of_goods,gst_hsn_code,gst_taxability) values("
                         + Globals.mId + ",'" + sqlLiteral(compId) + "'," + finyearId + ",'" + sqlLiteral(_guid) + "'," + _alterId + ",'" + sqlLiteral(_name)
-                        + "','" + sqlLiteral(_parent) + "','" + sqlLiteral(_Parent_) + "','" + sqlLiteral(_alias) + "','" + sqlLiteral(_uom) + "','" + sqlLiteral(_Uom_) + "'," + _openingBalance
-                        + "," + _openingRate + "," + _openingValue + ",'" + sqlLiteral(_gstNatureOfGoods) + "','" + sqlLiteral(_gstHsnCode) + "','" + sqlLiteral(_gstTaxability) + "')";
+                        + "','" + sqlLiteral(_parent) + "','" + sqlLiteral(_Parent_) + "','" + sqlLiteral(_alias) + "','" + sqlLiteral(_uom) + "','" + sqlLiteral(_Uom_) + "'," + _openingBalance.ToString(CultureInfo.InvariantCulture)
+                        + "," + _openingRate.ToString(CultureInfo.InvariantCulture) + "," + _openingValue.ToString(CultureInfo.InvariantCulture) + ",'" + sqlLiteral(_gstNatureOfGoods) + "','" + sqlLiteral(_gstHsnCode) + "','" + sqlLiteral(_gstTaxability) + "')";
                     Globals.writeSql(strSql);
                     isUpdated = true;
                 }
@@ -262,9 +263,9 @@ namespace BrariVia.TallyWs
                         string _gstHsnCode = getStr(ds.Tables[12].Rows[i]);
                         string _gstTaxability = getStr(ds.Tables[13].Rows[i]);
 
-                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "'," + finyearId + ",'" + sqlLiteral(_guid) + "'," + _alterId + ",'" + sqlLiteral(_name)
-                        + "','" + sqlLiteral(_parent) + "','" + sqlLiteral(_Parent_) + "','" + sqlLiteral(_alias) + "','" + sqlLiteral(_uom) + "','" + sqlLiteral(_Uom_) + "'," + _openingBalance
-                        + "," + _openingRate + "," + _openingValue + ",'" + sqlLiteral(_gstNatureOfGoods) + "','" + sqlLiteral(_gstHsnCode) + "','" + sqlLiteral(_gstTaxability) + "'),");
+                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "'," + finyearId + ",'" + sqlLiteral(_guid) + "'," + _alterId + ",'" + _name
+                        + "','" + _parent + "','" + _Parent_ + "','" + _alias + "','" + _uom + "','" + _Uom_ + "'," + _openingBalance.ToString(CultureInfo.InvariantCulture)
+                        + "," + _openingRate.ToString(CultureInfo.InvariantCulture) + "," + _openingValue.ToString(CultureInfo.InvariantCulture) + ",'" + _gstNatureOfGoods + "','" + _gstHsnCode + "','" + _gstTaxability + "'),");
                         isUpdated = true;
                     }
                     sbStrSql.Remove(sbStrSql.Length - 1, 1);
@@ -328,8 +329,8 @@ namespace BrariVia.TallyWs
                         string _AllocateRevenue = getStr(ds.Tables[3].Rows[i]);
                         string _allocateNonRevenue = getStr(ds.Tables[4].Rows[i]);
 
-                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_guid) + "'," + _alterId + ",'" + sqlLiteral(_name)
-                        + "','" + sqlLiteral(_AllocateRevenue) + "','" + sqlLiteral(_allocateNonRevenue) + "'),");
+                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_guid) + "'," + _alterId + ",'" + _name
+                        + "','" + _AllocateRevenue + "','" + _allocateNonRevenue + "'),");
                         isUpdated = true;
                     }
                     sbStrSql.Remove(sbStrSql.Length - 1, 1);
@@ -394,8 +395,8 @@ namespace BrariVia.TallyWs
                         string _Parent_ = getStr(ds.Tables[4].Rows[i]);
                         string _Category = getStr(ds.Tables[5].Rows[i]);
 
-                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_guid) + "'," + _alterId + ",'" + sqlLiteral(_name)
-                        + "','" + sqlLiteral(_parent) + "','" + sqlLiteral(_Parent_) + "','" + sqlLiteral(_Category) + "'),");
+                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_guid) + "'," + _alterId + ",'" + _name
+                        + "','" + _parent + "','" + _Parent_ + "','" + _Category + "'),");
                         isUpdated = true;
                     }
                     sbStrSql.Remove(sbStrSql.Length - 1, 1);
@@ -450,7 +451,7 @@ namespace BrariVia.TallyWs
                     // quotes. For example, a rate of 18 goes in as '18'.
                     strSql = "insert into mst_gst_effective_rate(machine_id,comp_id,item,_item,applicable_from,hsn_description,hsn_code,rate,is_rcm_applicable,nature_of_transaction,nature_of_goods,supply_type,taxability) values("
                         + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_item) + "','" + sqlLiteral(_Item_) + "','" + sqlLiteral(_applicableFrom) + "','" + sqlLiteral(_hsnDescription) + "','" + sqlLiteral(_hsnCode) + "','"
-                        + _rate + "','" + sqlLiteral(_isRcmApplicable) + "','" + sqlLiteral(_natureOfTransaction) + "','" + sqlLiteral(_natureOfGoods) + "','" + sqlLiteral(_supplyType) + "','" + sqlLiteral(_taxability) + "')";
+                        + _rate.ToString(CultureInfo.InvariantCulture) + "','" + sqlLiteral(_isRcmApplicable) + "','" + sqlLiteral(_natureOfTransaction) + "','" + sqlLiteral(_natureOfGoods) + "','" + sqlLiteral(_supplyType) + "','" + sqlLiteral(_taxability) + "')";
                     Globals.writeSql(strSql);
                     isUpdated = true;
                 }
@@ -472,8 +473,8 @@ namespace BrariVia.TallyWs
                         string _supplyType = getStr(ds.Tables[9].Rows[i]);
                         string _taxability = getStr(ds.Tables[10].Rows[i]);
 
-                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_item) + "','" + sqlLiteral(_Item_) + "','" + sqlLiteral(_applicableFrom) + "','" + sqlLiteral(_hsnDescription) + "','" + sqlLiteral(_hsnCode) + "','"
-                        + _rate + "','" + sqlLiteral(_isRcmApplicable) + "','" + sqlLiteral(_natureOfTransaction) + "','" + sqlLiteral(_natureOfGoods) + "','" + sqlLiteral(_supplyType) + "','" + sqlLiteral(_taxability) + "'),");
+                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + _item + "','" + _Item_ + "','" + _applicableFrom + "','" + _hsnDescription + "','" + _hsnCode + "','"
+                        + _rate.ToString(CultureInfo.InvariantCulture) + "','" + _isRcmApplicable + "','" + _natureOfTransaction + "','" + _natureOfGoods + "','" + _supplyType + "','" + _taxability + "'),");
                         isUpdated = true;
                     }
                     sbStrSql.Remove(sbStrSql.Length - 1, 1);
@@ -523,7 +524,7 @@ namespace BrariVia.TallyWs
                     string _manufacturedOn = ds.Tables[0].Rows[0][7].ToString();
 
                     strSql = "insert into mst_opening_batch_allocation(machine_id,comp_id,item,_item,opening_balance,opening_rate,opening_value,godown,_godown,manufactured_on) values("
-                        + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_item) + "','" + sqlLiteral(_Item_) + "'," + _openingBalance + "," + _openingRate + "," + _openingValue + ",'" + sqlLiteral(_godown) + "','"
+                        + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_item) + "','" + sqlLiteral(_Item_) + "'," + _openingBalance.ToString(CultureInfo.InvariantCulture) + "," + _openingRate.ToString(CultureInfo.InvariantCulture) + "," + _openingValue.ToString(CultureInfo.InvariantCulture) + ",'" + sqlLiteral(_godown) + "','"
                         + sqlLiteral(_Godown_) + "','" + sqlLiteral(_manufacturedOn) + "')";
                     Globals.writeSql(strSql);
                     isUpdated = true;
@@ -543,8 +544,8 @@ namespace BrariVia.TallyWs
                         string _Godown_ = getStr(ds.Tables[6].Rows[i]);
                         string _manufacturedOn = getStr(ds.Tables[7].Rows[i]);
 
-                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_item) + "','" + sqlLiteral(_Item_) + "'," + _openingBalance + "," + _openingRate + "," + _openingValue + ",'" + sqlLiteral(_godown) + "','"
-                        + sqlLiteral(_Godown_) + "','" + sqlLiteral(_manufacturedOn) + "'),");
+                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + _item + "','" + _Item_ + "'," + _openingBalance.ToString(CultureInfo.InvariantCulture) + "," + _openingRate.ToString(CultureInfo.InvariantCulture) + "," + _openingValue.ToString(CultureInfo.InvariantCulture) + ",'" + _godown + "','"
+                        + _Godown_ + "','" + _manufacturedOn + "'),");
                         isUpdated = true;
                     }
                     sbStrSql.Remove(sbStrSql.Length - 1, 1);
@@ -591,7 +592,7 @@ namespace BrariVia.TallyWs
                     string _billDate = ds.Tables[0].Rows[0][3].ToString();
 
                     strSql = "insert into mst_opening_bill_allocation(machine_id,comp_id,ledger,_ledger,opening_balance,bill_date) values("
-                        + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_ledger) + "','" + sqlLiteral(_Ledger_) + "'," + _openingBalance + ",'" + sqlLiteral(_billDate) + "')";
+                        + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_ledger) + "','" + sqlLiteral(_Ledger_) + "'," + _openingBalance.ToString(CultureInfo.InvariantCulture) + ",'" + sqlLiteral(_billDate) + "')";
                     Globals.writeSql(strSql);
                     isUpdated = true;
                 }
@@ -606,7 +607,7 @@ namespace BrariVia.TallyWs
                         double _openingBalance = strToDouble(getStr(ds.Tables[2].Rows[i]));
                         string _billDate = getStr(ds.Tables[3].Rows[i]);
 
-                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + sqlLiteral(_ledger) + "','" + sqlLiteral(_Ledger_) + "'," + _openingBalance + ",'" + sqlLiteral(_billDate) + "'),");
+                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "','" + _ledger + "','" + _Ledger_ + "'," + _openingBalance.ToString(CultureInfo.InvariantCulture) + ",'" + _billDate + "'),");
                         isUpdated = true;
                     }
                     sbStrSql.Remove(sbStrSql.Length - 1, 1);
@@ -663,7 +664,7 @@ namespace BrariVia.TallyWs
                     int _alterId = Convert.ToInt32(ds.Tables["ALTERID"].Rows[i][1].ToString());
                     double _openingBalance = strToDouble(ds.Tables["OPENINGBALANCE"].Rows[i][1].ToString());
 
-                    sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "'," + finyearId + ",'" + sqlLiteral(_guid) + "'," + _alterId + "," + _openingBalance + "),");
+                    sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "'," + finyearId + ",'" + sqlLiteral(_guid) + "'," + _alterId + "," + _openingBalance.ToString(CultureInfo.InvariantCulture) + "),");
                     isUpdated = true;
                 }
                 // Drops the trailing comma left after the last tuple.
@@ -712,7 +713,7 @@ namespace BrariVia.TallyWs
 
                     strSql = "insert into trn_closingstock_ledger(machine_id,comp_id,finyearId,ledger,_ledger,stock_date,stock_value) values("
                         + Globals.mId + ",'" + sqlLiteral(compId) + "'," + finyearId + ",'" + sqlLiteral(_ledger) + "','" + sqlLiteral(_Ledger_) + "','" + sqlLiteral(_stockDate) + "',"
-                        + _stockValue + ")";
+                        + _stockValue.ToString(CultureInfo.InvariantCulture) + ")";
                     Globals.writeSql(strSql);
                     isUpdated = true;
                 }
@@ -728,8 +729,8 @@ namespace BrariVia.TallyWs
                         string _stockDate = getStr(ds.Tables[2].Rows[i]);
                         double _stockValue = strToDouble(getStr(ds.Tables[3].Rows[i]));
 
-                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "'," + finyearId + ",'" + sqlLiteral(_ledger) + "','" + sqlLiteral(_Ledger_) + "','" + sqlLiteral(_stockDate) + "',"
-                        + _stockValue + "),");
+                        sbStrSql.Append("(" + Globals.mId + ",'" + sqlLiteral(compId) + "'," + finyearId + ",'" + _ledger + "','" + _Ledger_ + "','" + _stockDate + "',"
+                        + _stockValue.ToString(CultureInfo.InvariantCulture) + "),");
                         isUpdated = true;
                     }
                     sbStrSql.Remove(sbStrSql.Length - 1, 1);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
@@ -36,7 +37,7 @@ namespace BrariVia.TallyWs
                     string guid, voucherNumber;
                     guid = refDs.Tables[0].Rows[0][0].ToString();
                     voucherNumber = refDs.Tables[0].Rows[0][1].ToString();
-                    strSql = "insert into _vchnumber(machine_id,comp_id,finyearId,guid,voucher_number) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + voucherNumber + "')";
+                    strSql = "insert into _vchnumber(machine_id,comp_id,finyearId,guid,voucher_number) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + sqlLiteral(guid) + "','" + sqlLiteral(voucherNumber) + "')";
                     Globals.writeSql(strSql);
 
                 }
@@ -109,7 +110,7 @@ namespace BrariVia.TallyWs
                     isInventoryVoucher = refDs.Tables[0].Rows[0][13].ToString();
                     isOrderVoucher = refDs.Tables[0].Rows[0][14].ToString();
 
-                    strSql = "insert into trn_voucher(machine_id,comp_id,finyearId,guid,alterid,date,voucher_type,_voucher_type,voucher_number,reference_number,narration,party_name,_party_name,place_of_supply,is_invoice,is_accounting_voucher,is_inventory_voucher,is_order_voucher) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "'," + alterId + ",'" + date + "','" + voucherType + "','" + _voucherType + "','" + voucherNumber + "','" + referenceNumber + "','" + narration + "','" + partyName + "','" + _partyName + "','" + placeOfSupply + "','" + isInvoice + "','" + isAccountingVoucher + "','" + isInventoryVoucher + "','" + isOrderVoucher + "')";
+                    strSql = "insert into trn_voucher(machine_id,comp_id,finyearId,guid,alterid,date,voucher_type,_voucher_type,voucher_number,reference_number,narration,party_name,_party_name,place_of_supply,is_invoice,is_accounting_voucher,is_inventory_voucher,is_order_voucher) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + sqlLiteral(guid) + "'," + alterId + ",'" + sqlLiteral(date) + "','" + sqlLiteral(voucherType) + "','" + sqlLiteral(_voucherType) + "','" + sqlLiteral(voucherNumber) + "','" + sqlLiteral(referenceNumber) + "','" + sqlLiteral(narration) + "','" + sqlLiteral(partyName) + "','" + sqlLiteral(_partyName) + "','" + sqlLiteral(placeOfSupply) + "','" + sqlLiteral(isInvoice) + "','" + sqlLiteral(isAccountingVoucher) + "','" + sqlLiteral(isInventoryVoucher) + "','" + sqlLiteral(isOrderVoucher) + "')";
                     Globals.writeSql(strSql);
                     isUpdated = true;
 
@@ -190,7 +191,7 @@ namespace BrariVia.TallyWs
                     amountForex = strToDouble(refDs.Tables[0].Rows[0][4].ToString());
                     currency = refDs.Tables[0].Rows[0][5].ToString();
 
-                    strSql = "insert into trn_accounting(machine_id,comp_id,finyearId,guid,ledger,_ledger,amount,amount_forex,currency) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + ledger + "','" + _ledger + "'," + amount + "," + amountForex + ",'" + currency + "')";
+                    strSql = "insert into trn_accounting(machine_id,comp_id,finyearId,guid,ledger,_ledger,amount,amount_forex,currency) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + sqlLiteral(guid) + "','" + sqlLiteral(ledger) + "','" + sqlLiteral(_ledger) + "'," + amount.ToString(CultureInfo.InvariantCulture) + "," + amountForex.ToString(CultureInfo.InvariantCulture) + ",'" + sqlLiteral(currency) + "')";
                     Globals.writeSql(strSql);
                     isUpdated = true;
 
@@ -209,7 +210,7 @@ namespace BrariVia.TallyWs
                         amountForex = strToDouble(getStr(refDs.Tables[4].Rows[i]));
                         currency = getStr(refDs.Tables[5].Rows[i]);
 
-                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + ledger + "','" + _ledger + "'," + amount + "," + amountForex + ",'" + currency + "'),");
+                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + ledger + "','" + _ledger + "'," + amount.ToString(CultureInfo.InvariantCulture) + "," + amountForex.ToString(CultureInfo.InvariantCulture) + ",'" + currency + "'),");
                         isUpdated = true;
                     }
                     sbSql.Remove(sbSql.Length - 1, 1);
@@ -270,7 +271,7 @@ namespace BrariVia.TallyWs
                     orderDuedate = refDs.Tables[0].Rows[0][12].ToString();
 
 
-                    strSql = "insert into trn_inventory(machine_id,comp_id,finyearId,guid,item,_item,quantity,rate,amount,additional_amount,discount_amount,godown,_godown,tracking_number,order_number,order_duedate) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + item + "','" + _item + "'," + quantity + "," + rate + "," + amount + "," + additionalAmount + "," + discountAmount + ",'" + godown + "','" + _godown + "','" + trackingNumber + "','" + orderNumber + "','" + orderDuedate + "')";
+                    strSql = "insert into trn_inventory(machine_id,comp_id,finyearId,guid,item,_item,quantity,rate,amount,additional_amount,discount_amount,godown,_godown,tracking_number,order_number,order_duedate) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + sqlLiteral(guid) + "','" + sqlLiteral(item) + "','" + sqlLiteral(_item) + "'," + quantity.ToString(CultureInfo.InvariantCulture) + "," + rate.ToString(CultureInfo.InvariantCulture) + "," + amount.ToString(CultureInfo.InvariantCulture) + "," + additionalAmount.ToString(CultureInfo.InvariantCulture) + "," + discountAmount.ToString(CultureInfo.InvariantCulture) + ",'" + sqlLiteral(godown) + "','" + sqlLiteral(_godown) + "','" + sqlLiteral(trackingNumber) + "','" + sqlLiteral(orderNumber) + "','" + sqlLiteral(orderDuedate) + "')";
                     Globals.writeSql(strSql);
                     isUpdated = true;
 
@@ -296,7 +297,7 @@ namespace BrariVia.TallyWs
                         orderNumber = getStr(refDs.Tables[11].Rows[i]);
                         orderDuedate = getStr(refDs.Tables[12].Rows[i]);
 
-                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + item + "','" + _item + "'," + quantity + "," + rate + "," + amount + "," + additionalAmount + "," + discountAmount + ",'" + godown + "','" + _godown + "','" + trackingNumber + "','" + orderNumber + "','" + orderDuedate + "'),");
+                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + item + "','" + _item + "'," + quantity.ToString(CultureInfo.InvariantCulture) + "," + rate.ToString(CultureInfo.InvariantCulture) + "," + amount.ToString(CultureInfo.InvariantCulture) + "," + additionalAmount.ToString(CultureInfo.InvariantCulture) + "," + discountAmount.ToString(CultureInfo.InvariantCulture) + ",'" + godown + "','" + _godown + "','" + trackingNumber + "','" + orderNumber + "','" + orderDuedate + "'),");
                         isUpdated = true;
                     }
                     sbSql.Remove(sbSql.Length - 1, 1);
@@ -348,7 +349,7 @@ namespace BrariVia.TallyWs
                     _costCentre = refDs.Tables[0].Rows[0][4].ToString();
                     amount = strToDouble(refDs.Tables[0].Rows[0][5].ToString());
 
-                    strSql = "insert into trn_cost_centre(machine_id,comp_id,finyearId,guid,ledger,_ledger,costcentre,_costcentre,amount) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + ledger + "','" + _ledger + "','" + costCentre + "','" + _costCentre + "'," + amount + ")";
+                    strSql = "insert into trn_cost_centre(machine_id,comp_id,finyearId,guid,ledger,_ledger,costcentre,_costcentre,amount) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + sqlLiteral(guid) + "','" + sqlLiteral(ledger) + "','" + sqlLiteral(_ledger) + "','" + sqlLiteral(costCentre) + "','" + sqlLiteral(_costCentre) + "'," + amount.ToString(CultureInfo.InvariantCulture) + ")";
                     Globals.writeSql(strSql);
                     isUpdated = true;
 
@@ -367,7 +368,7 @@ namespace BrariVia.TallyWs
                         _costCentre = getStr(refDs.Tables[4].Rows[i]);
                         amount = strToDouble(getStr(refDs.Tables[5].Rows[i]));
 
-                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + ledger + "','" + _ledger + "','" + costCentre + "','" + _costCentre + "'," + amount + "),");
+                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + ledger + "','" + _ledger + "','" + costCentre + "','" + _costCentre + "'," + amount.ToString(CultureInfo.InvariantCulture) + "),");
                         isUpdated = true;
                     }
                     sbSql.Remove(sbSql.Length - 1, 1);
@@ -420,7 +421,7 @@ namespace BrariVia.TallyWs
                     amount = strToDouble(refDs.Tables[0].Rows[0][4].ToString());
                     billtype = refDs.Tables[0].Rows[0][5].ToString();
 
-                    strSql = "insert into trn_bill(machine_id,comp_id,finyearId,guid,ledger,_ledger,name,amount,billtype) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + ledger + "','" + _ledger + "','" + name + "'," + amount + ",'" + billtype + "')";
+                    strSql = "insert into trn_bill(machine_id,comp_id,finyearId,guid,ledger,_ledger,name,amount,billtype) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + sqlLiteral(guid) + "','" + sqlLiteral(ledger) + "','" + sqlLiteral(_ledger) + "','" + sqlLiteral(name) + "'," + amount.ToString(CultureInfo.InvariantCulture) + ",'" + sqlLiteral(billtype) + "')";
                     Globals.writeSql(strSql);
                     isUpdated = true;
 
@@ -439,7 +440,7 @@ namespace BrariVia.TallyWs
                         amount = strToDouble(getStr(refDs.Tables[4].Rows[i]));
                         billtype = getStr(refDs.Tables[5].Rows[i]);
 
-                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + ledger + "','" + _ledger + "','" + name + "'," + amount + ",'" + billtype + "'),");
+                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + ledger + "','" + _ledger + "','" + name + "'," + amount.ToString(CultureInfo.InvariantCulture) + ",'" + billtype + "'),");
                         isUpdated = true;
                     }
                     sbSql.Remove(sbSql.Length - 1, 1);
@@ -499,7 +500,7 @@ namespace BrariVia.TallyWs
                     description = refDs.Tables[0].Rows[0][12].ToString();
                     discounts = refDs.Tables[0].Rows[0][11].ToString();
 
-                    strSql = "insert into trn_batch(machine_id,comp_id,finyearId,guid,item,_item,name,quantity,amount,godown,_godown,destination_godown,_destination_godown,tracking_number, description, discounts) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + item + "','" + _item + "','" + name + "'," + quantity + "," + amount + ",'" + godown + "','" + _godown + "','" + destinationGodown + "','" + _destinationGodown + "','" + trackingNumber + "','" + description + "', '" + discounts + "')";
+                    strSql = "insert into trn_batch(machine_id,comp_id,finyearId,guid,item,_item,name,quantity,amount,godown,_godown,destination_godown,_destination_godown,tracking_number, description, discounts) values(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + sqlLiteral(guid) + "','" + sqlLiteral(item) + "','" + sqlLiteral(_item) + "','" + sqlLiteral(name) + "'," + quantity.ToString(CultureInfo.InvariantCulture) + "," + amount.ToString(CultureInfo.InvariantCulture) + ",'" + sqlLiteral(godown) + "','" + sqlLiteral(_godown) + "','" + sqlLiteral(destinationGodown) + "','" + sqlLiteral(_destinationGodown) + "','" + sqlLiteral(trackingNumber) + "','" + sqlLiteral(description) + "', '" + sqlLiteral(discounts) + "')";
                     Globals.writeSql(strSql);
                     isUpdated = true;
 
@@ -525,7 +526,7 @@ namespace BrariVia.TallyWs
                         description = getStr(refDs.Tables[12].Rows[i]);
                         discounts = getStr(refDs.Tables[11].Rows[i]);
 
-                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + item + "','" + _item + "','" + name + "'," + quantity + "," + amount + ",'" + godown + "','" + _godown + "','" + destinationGodown + "','" + _destinationGodown + "','" + trackingNumber + "','" + description + "', '" + discounts + "'),");
+                        sbSql.Append("(" + Globals.mId + ",'" + compId + "'," + finyearId + ",'" + guid + "','" + item + "','" + _item + "','" + name + "'," + quantity.ToString(CultureInfo.InvariantCulture) + "," + amount.ToString(CultureInfo.InvariantCulture) + ",'" + godown + "','" + _godown + "','" + destinationGodown + "','" + _destinationGodown + "','" + trackingNumber + "','" + description + "', '" + discounts + "'),");
                         isUpdated = true;
                     }
                     sbSql.Remove(sbSql.Length - 1, 1);

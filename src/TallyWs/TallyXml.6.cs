@@ -26,56 +26,56 @@ namespace BrariVia.TallyWs
                     isNegative = "Yes";
                 }
                 strSalesXml = strSalesXml.Replace("$$REPORT_NAME", "Vouchers");
-                strSalesXml = strSalesXml.Replace("$$VOUCHER_TYPE", jobj["voucherType"].Value);
+                strSalesXml = strSalesXml.Replace("$$VOUCHER_TYPE", XmlText(jobj["voucherType"].Value));
                 strSalesXml = strSalesXml.Replace("$$COMPANY_NAME", compName);
-                strSalesXml = strSalesXml.Replace("$$INVOICE_DATE", jobj["invoiceDate"].Value);
-                strSalesXml = strSalesXml.Replace("$$REFERENCE", jobj["id"].Value.ToString());
-                strSalesXml = strSalesXml.Replace("$$LEDGER_NAME", jobj["ledgerName"].Value);
+                strSalesXml = strSalesXml.Replace("$$INVOICE_DATE", XmlText(jobj["invoiceDate"].Value));
+                strSalesXml = strSalesXml.Replace("$$REFERENCE", XmlText(jobj["id"].Value.ToString()));
+                strSalesXml = strSalesXml.Replace("$$LEDGER_NAME", XmlText(jobj["ledgerName"].Value));
                 strSalesXml = strSalesXml.Replace("$$ISDEEMED", isPositive);
-                strSalesXml = strSalesXml.Replace("$$ADDRESS", jobj["address"].Value);
-                strSalesXml = strSalesXml.Replace("$$STATE", jobj["state"].Value);
-                strSalesXml = strSalesXml.Replace("$$COUNTRY", jobj["country"].Value);
-                strSalesXml = strSalesXml.Replace("$$GSTIN", jobj["gstin"].Value);
-                strSalesXml = strSalesXml.Replace("$$VOUCHER_NUMBER", jobj["voucherNumber"].Value);
-                strSalesXml = strSalesXml.Replace("$$NARRATION", jobj["narration"].Value);
-                strSalesXml = strSalesXml.Replace("$$FINAL_AMT", dynamicPurchaseAmount(isPurchase, jobj["finalTotal"].Value.ToString()));
-                strSalesXml = strSalesXml.Replace("$$ISOPTIONAL", jobj["isOptional"].Value.ToString());
+                strSalesXml = strSalesXml.Replace("$$ADDRESS", XmlText(jobj["address"].Value));
+                strSalesXml = strSalesXml.Replace("$$STATE", XmlText(jobj["state"].Value));
+                strSalesXml = strSalesXml.Replace("$$COUNTRY", XmlText(jobj["country"].Value));
+                strSalesXml = strSalesXml.Replace("$$GSTIN", XmlText(jobj["gstin"].Value));
+                strSalesXml = strSalesXml.Replace("$$VOUCHER_NUMBER", XmlText(jobj["voucherNumber"].Value));
+                strSalesXml = strSalesXml.Replace("$$NARRATION", XmlText(jobj["narration"].Value));
+                strSalesXml = strSalesXml.Replace("$$FINAL_AMT", XmlText(dynamicPurchaseAmount(isPurchase, jobj["finalTotal"].Value.ToString())));
+                strSalesXml = strSalesXml.Replace("$$ISOPTIONAL", XmlText(jobj["isOptional"].Value.ToString()));
                 for (int j = 0; j < jobj["items"].Count; j++)
                 {
-                    strSalesXml = strSalesXml + "<ALLINVENTORYENTRIES.LIST><BASICUSERDESCRIPTION.LIST TYPE=\"String\"> <BASICUSERDESCRIPTION>" + jobj["items"][j]["itemDesc"].Value + "</BASICUSERDESCRIPTION></BASICUSERDESCRIPTION.LIST><ISDEEMEDPOSITIVE>" + isNegative + "</ISDEEMEDPOSITIVE>";
-                    strSalesXml = strSalesXml + "<STOCKITEMNAME>" + jobj["items"][j]["name"].Value + "</STOCKITEMNAME>";
-                    strSalesXml = strSalesXml + "<AMOUNT>" + dynamicPurchaseAmount(isPurchase, jobj["items"][j]["amount"].Value.ToString()) + "</AMOUNT>";
-                    strSalesXml = strSalesXml + "<ACTUALQTY>" + jobj["items"][j]["stockPcs"].Value.ToString() + "</ACTUALQTY>";
-                    strSalesXml = strSalesXml + "<BILLEDQTY>" + jobj["items"][j]["stockPcs"].Value.ToString() + "</BILLEDQTY>";
-                    strSalesXml = strSalesXml + "<RATE>" + jobj["items"][j]["rate"].Value + "</RATE>";
+                    strSalesXml = strSalesXml + "<ALLINVENTORYENTRIES.LIST><BASICUSERDESCRIPTION.LIST TYPE=\"String\"> <BASICUSERDESCRIPTION>" + XmlText(jobj["items"][j]["itemDesc"].Value) + "</BASICUSERDESCRIPTION></BASICUSERDESCRIPTION.LIST><ISDEEMEDPOSITIVE>" + isNegative + "</ISDEEMEDPOSITIVE>";
+                    strSalesXml = strSalesXml + "<STOCKITEMNAME>" + XmlText(jobj["items"][j]["name"].Value) + "</STOCKITEMNAME>";
+                    strSalesXml = strSalesXml + "<AMOUNT>" + XmlText(dynamicPurchaseAmount(isPurchase, jobj["items"][j]["amount"].Value.ToString())) + "</AMOUNT>";
+                    strSalesXml = strSalesXml + "<ACTUALQTY>" + XmlText(jobj["items"][j]["stockPcs"].Value.ToString()) + "</ACTUALQTY>";
+                    strSalesXml = strSalesXml + "<BILLEDQTY>" + XmlText(jobj["items"][j]["stockPcs"].Value.ToString()) + "</BILLEDQTY>";
+                    strSalesXml = strSalesXml + "<RATE>" + XmlText(jobj["items"][j]["rate"].Value) + "</RATE>";
                     strSalesXml += "<ACCOUNTINGALLOCATIONS.LIST>";
-                    strSalesXml = strSalesXml + "<LEDGERNAME>" + jobj["salesLedger"].Value + "</LEDGERNAME>";
-                    strSalesXml = strSalesXml + "<AMOUNT>" + dynamicPurchaseAmount(isPurchase, jobj["items"][j]["amount"].Value.ToString()) + "</AMOUNT>";
+                    strSalesXml = strSalesXml + "<LEDGERNAME>" + XmlText(jobj["salesLedger"].Value) + "</LEDGERNAME>";
+                    strSalesXml = strSalesXml + "<AMOUNT>" + XmlText(dynamicPurchaseAmount(isPurchase, jobj["items"][j]["amount"].Value.ToString())) + "</AMOUNT>";
                     strSalesXml += "</ACCOUNTINGALLOCATIONS.LIST>";
                     strSalesXml += "<BATCHALLOCATIONS.LIST>";
                     strSalesXml += "<BATCHNAME>Primary Batch</BATCHNAME>";
                     strSalesXml += "<GODOWNNAME>Main Location</GODOWNNAME>";
-                    strSalesXml = strSalesXml + "<ORDERNO>" + jobj["id"].Value + "</ORDERNO>";
-                    strSalesXml = strSalesXml + "<ORDERDUEDATE>" + jobj["invoiceDate"].Value + "</ORDERDUEDATE>";
+                    strSalesXml = strSalesXml + "<ORDERNO>" + XmlText(jobj["id"].Value) + "</ORDERNO>";
+                    strSalesXml = strSalesXml + "<ORDERDUEDATE>" + XmlText(jobj["invoiceDate"].Value) + "</ORDERDUEDATE>";
                     strSalesXml += "</BATCHALLOCATIONS.LIST>";
                     strSalesXml += "</ALLINVENTORYENTRIES.LIST>";
                 }
                 for (int i = 0; i < jobj["tax"].Count; i++)
                 {
                     strSalesXml = strSalesXml + "<LEDGERENTRIES.LIST><ISDEEMEDPOSITIVE>" + isNegative + "</ISDEEMEDPOSITIVE>";
-                    strSalesXml = strSalesXml + "<LEDGERNAME>" + jobj["tax"][i]["name"].Value + "</LEDGERNAME>";
+                    strSalesXml = strSalesXml + "<LEDGERNAME>" + XmlText(jobj["tax"][i]["name"].Value) + "</LEDGERNAME>";
                     strSalesXml += "<UDF:RATEOFINVOICETAX.LIST DESC='RATEOFINVOICETAX' ISLIST='YES'><UDF:RATEOFINVOICETAX DESC='RATEOFINVOICETAX'>";
-                    strSalesXml = strSalesXml + jobj["tax"][i]["taxRate"].Value + "</UDF:RATEOFINVOICETAX>";
+                    strSalesXml = strSalesXml + XmlText(jobj["tax"][i]["taxRate"].Value) + "</UDF:RATEOFINVOICETAX>";
                     strSalesXml += "</UDF:RATEOFINVOICETAX.LIST>";
-                    strSalesXml = strSalesXml + "<AMOUNT>" + dynamicPurchaseAmount(isPurchase, jobj["tax"][i]["amount"].Value.ToString()) + "</AMOUNT>";
-                    strSalesXml = strSalesXml + "<VATASSESSABLEVALUE>" + jobj["total"].Value.ToString() + "</VATASSESSABLEVALUE>";
+                    strSalesXml = strSalesXml + "<AMOUNT>" + XmlText(dynamicPurchaseAmount(isPurchase, jobj["tax"][i]["amount"].Value.ToString())) + "</AMOUNT>";
+                    strSalesXml = strSalesXml + "<VATASSESSABLEVALUE>" + XmlText(jobj["total"].Value.ToString()) + "</VATASSESSABLEVALUE>";
                     strSalesXml += "</LEDGERENTRIES.LIST>";
                 }
                 for (int k = 0; k < jobj["logistics"].Count; k++)
                 {
                     strSalesXml = strSalesXml + "<LEDGERENTRIES.LIST><ISDEEMEDPOSITIVE>" + isNegative + "</ISDEEMEDPOSITIVE>";
-                    strSalesXml = strSalesXml + "<LEDGERNAME>" + jobj["logistics"][k]["name"].Value + "</LEDGERNAME>";
-                    strSalesXml = strSalesXml + "<AMOUNT>" + dynamicPurchaseAmount(isPurchase, jobj["logistics"][k]["amount"].Value.ToString()) + "</AMOUNT>";
+                    strSalesXml = strSalesXml + "<LEDGERNAME>" + XmlText(jobj["logistics"][k]["name"].Value) + "</LEDGERNAME>";
+                    strSalesXml = strSalesXml + "<AMOUNT>" + XmlText(dynamicPurchaseAmount(isPurchase, jobj["logistics"][k]["amount"].Value.ToString())) + "</AMOUNT>";
                     strSalesXml += "</LEDGERENTRIES.LIST>";
                 }
                 strSalesXml += "</VOUCHER></TALLYMESSAGE></REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>";

@@ -23,7 +23,7 @@ namespace BrariVia.TallyWs
                 .Replace("$$LEDGER_EMAIL", EscapeLedgerField(restResponse.email.Value)).Replace("$$LEDGER_MOBILE", EscapeLedgerField(restResponse.mobileNo.Value))
                 .Replace("$$LEDGER_STATE", EscapeLedgerField(restResponse.state.Value)).Replace("$$LEDGER_PINCODE", EscapeLedgerField(restResponse.pincode.Value))
                 .Replace("$$LEDGER_COUNTRY", EscapeLedgerField(restResponse.country.Value))
-                .Replace("$$LEDGER_GSTIN", EscapeLedgerField(restResponse.gstNumber.Value.ToString()));
+                .Replace("$$LEDGER_GSTIN", EscapeLedgerField(restResponse.gstNumber.Value));
 
                 str += "</TALLYMESSAGE></REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>";
 

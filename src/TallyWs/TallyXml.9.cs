@@ -31,44 +31,44 @@ namespace BrariVia.TallyWs
                 }
 
                 strRequest = strRequest.Replace("$$REPORT_NAME", "Vouchers");           
-                strRequest = strRequest.Replace("$$VOUCHER_TYPE", data.voucherType.Value);
+                strRequest = strRequest.Replace("$$VOUCHER_TYPE", XmlText(data.voucherType.Value));
                 strRequest = strRequest.Replace("$$COMPANY_NAME", compName);           
-                strRequest = strRequest.Replace("$$INVOICE_DATE", data.invoiceDate.Value);
-                strRequest = strRequest.Replace("$$REFERENCE", data.id.Value.ToString());           
-                strRequest = strRequest.Replace("$$LEDGER_NAME", data.ledgerName.Value);
-                strRequest = strRequest.Replace("$$ADDRESS", data.address.Value);
-                strRequest = strRequest.Replace("$$STATE", data.state.Value);
-                strRequest = strRequest.Replace("$$COUNTRY", data.country.Value);           
-                strRequest = strRequest.Replace("$$GSTIN", data.gstin.Value);
+                strRequest = strRequest.Replace("$$INVOICE_DATE", XmlText(data.invoiceDate.Value));
+                strRequest = strRequest.Replace("$$REFERENCE", XmlText(data.id.Value.ToString()));           
+                strRequest = strRequest.Replace("$$LEDGER_NAME", XmlText(data.ledgerName.Value));
+                strRequest = strRequest.Replace("$$ADDRESS", XmlText(data.address.Value));
+                strRequest = strRequest.Replace("$$STATE", XmlText(data.state.Value));
+                strRequest = strRequest.Replace("$$COUNTRY", XmlText(data.country.Value));           
+                strRequest = strRequest.Replace("$$GSTIN", XmlText(data.gstin.Value));
                 strRequest = strRequest.Replace("$$ISDEEMED", IsDeemed);           
-                strRequest = strRequest.Replace("$$VOUCHER_NUMBER", data.voucherNumber.Value);
-                strRequest = strRequest.Replace("$$NARRATION", data.narration.Value);
-                strRequest = strRequest.Replace("$$FINAL_AMT", dynamicPurchaseAmount(isPurchase, data.finalTotal.Value));
-                strRequest = strRequest.Replace("$$ISOPTIONAL", data.isOptional.Value.ToString());
+                strRequest = strRequest.Replace("$$VOUCHER_NUMBER", XmlText(data.voucherNumber.Value));
+                strRequest = strRequest.Replace("$$NARRATION", XmlText(data.narration.Value));
+                strRequest = strRequest.Replace("$$FINAL_AMT", XmlText(dynamicPurchaseAmount(isPurchase, data.finalTotal.Value)));
+                strRequest = strRequest.Replace("$$ISOPTIONAL", XmlText(data.isOptional.Value.ToString()));
                  
 
                 for (int itemIndex = 0; itemIndex < data.items.Count; itemIndex++)
                 {
                     strRequest = strRequest + "<ALLINVENTORYENTRIES.LIST>" +
                            "<BASICUSERDESCRIPTION.LIST TYPE=\"String\">" +
-                           " <BASICUSERDESCRIPTION>" + data.items[itemIndex].itemDesc.Value + "</BASICUSERDESCRIPTION>" +
+                           " <BASICUSERDESCRIPTION>" + XmlText(data.items[itemIndex].itemDesc.Value) + "</BASICUSERDESCRIPTION>" +
                            "</BASICUSERDESCRIPTION.LIST>" +
                            "<ISDEEMEDPOSITIVE>" + IsDeemedTax + "</ISDEEMEDPOSITIVE>";
 
-                    strRequest = strRequest + "<STOCKITEMNAME>" + data.items[itemIndex].name.Value + "</STOCKITEMNAME>";
-                    strRequest = strRequest + "<AMOUNT>" + dynamicPurchaseAmount(isPurchase, data.items[itemIndex].amount.Value) + "</AMOUNT>";
-                    strRequest = strRequest + "<ACTUALQTY>" + data.items[itemIndex].stockPcs.Value.ToString() + "</ACTUALQTY>";
-                    strRequest = strRequest + "<BILLEDQTY>" + data.items[itemIndex].stockPcs.Value.ToString() + "</BILLEDQTY>";
-                    strRequest = strRequest + "<RATE>" + data.items[itemIndex].rate.Value + "</RATE>";
+                    strRequest = strRequest + "<STOCKITEMNAME>" + XmlText(data.items[itemIndex].name.Value) + "</STOCKITEMNAME>";
+                    strRequest = strRequest + "<AMOUNT>" + XmlText(dynamicPurchaseAmount(isPurchase, data.items[itemIndex].amount.Value)) + "</AMOUNT>";
+                    strRequest = strRequest + "<ACTUALQTY>" + XmlText(data.items[itemIndex].stockPcs.Value.ToString()) + "</ACTUALQTY>";
+                    strRequest = strRequest + "<BILLEDQTY>" + XmlText(data.items[itemIndex].stockPcs.Value.ToString()) + "</BILLEDQTY>";
+                    strRequest = strRequest + "<RATE>" + XmlText(data.items[itemIndex].rate.Value) + "</RATE>";
                     strRequest = strRequest + "<ACCOUNTINGALLOCATIONS.LIST>";
-                    strRequest = strRequest + "<LEDGERNAME>" + data.salesLedger.Value + "</LEDGERNAME>";
-                    strRequest = strRequest + "<AMOUNT>" + dynamicPurchaseAmount(isPurchase, data.items[itemIndex].amount.Value) + "</AMOUNT>";
+                    strRequest = strRequest + "<LEDGERNAME>" + XmlText(data.salesLedger.Value) + "</LEDGERNAME>";
+                    strRequest = strRequest + "<AMOUNT>" + XmlText(dynamicPurchaseAmount(isPurchase, data.items[itemIndex].amount.Value)) + "</AMOUNT>";
                     strRequest = strRequest + "</ACCOUNTINGALLOCATIONS.LIST>";
                     strRequest = strRequest + "<BATCHALLOCATIONS.LIST>";
                     strRequest = strRequest + "<BATCHNAME>Primary Batch</BATCHNAME>";
                     strRequest = strRequest + "<GODOWNNAME>Main Location</GODOWNNAME>";
-                    strRequest = strRequest + "<ORDERNO>" + data.id.Value + "</ORDERNO>";
-                    strRequest = strRequest + "<ORDERDUEDATE>" + data.invoiceDate.Value + "</ORDERDUEDATE>";
+                    strRequest = strRequest + "<ORDERNO>" + XmlText(data.id.Value) + "</ORDERNO>";
+                    strRequest = strRequest + "<ORDERDUEDATE>" + XmlText(data.invoiceDate.Value) + "</ORDERDUEDATE>";
                     strRequest = strRequest + "</BATCHALLOCATIONS.LIST>";
                     strRequest = strRequest + "</ALLINVENTORYENTRIES.LIST>";
                 }
@@ -77,12 +77,12 @@ namespace BrariVia.TallyWs
                 for (int taxIndex = 0; taxIndex < data.tax.Count; taxIndex++)
                     {
                         strRequest = strRequest + "<LEDGERENTRIES.LIST><ISDEEMEDPOSITIVE>" + IsDeemedTax + "</ISDEEMEDPOSITIVE>";
-                        strRequest = strRequest + "<LEDGERNAME>" + data.tax[taxIndex].ledgerName.Value + "</LEDGERNAME>";
-                        strRequest = strRequest + "<UDF:RATEOFINVOICETAX.LIST DESC='RATEOFINVOICETAX' ISLIST='YES'><UDF:RATEOFINVOICETAX DESC='RATEOFINVOICETAX'>" + data.tax[taxIndex].taxRate.Value + "</UDF:RATEOFINVOICETAX>";
+                        strRequest = strRequest + "<LEDGERNAME>" + XmlText(data.tax[taxIndex].ledgerName.Value) + "</LEDGERNAME>";
+                        strRequest = strRequest + "<UDF:RATEOFINVOICETAX.LIST DESC='RATEOFINVOICETAX' ISLIST='YES'><UDF:RATEOFINVOICETAX DESC='RATEOFINVOICETAX'>" + XmlText(data.tax[taxIndex].taxRate.Value) + "</UDF:RATEOFINVOICETAX>";
                         strRequest = strRequest + "</UDF:RATEOFINVOICETAX.LIST>";
                  
-                    strRequest = strRequest + "<AMOUNT>" + dynamicPurchaseAmount(isPurchase, data.tax[taxIndex].amount.Value) + "</AMOUNT>";
-                    strRequest = strRequest + "<VATASSESSABLEVALUE>" + data.total.Value.ToString() + "</VATASSESSABLEVALUE>";
+                    strRequest = strRequest + "<AMOUNT>" + XmlText(dynamicPurchaseAmount(isPurchase, data.tax[taxIndex].amount.Value)) + "</AMOUNT>";
+                    strRequest = strRequest + "<VATASSESSABLEVALUE>" + XmlText(data.total.Value.ToString()) + "</VATASSESSABLEVALUE>";
                     strRequest = strRequest + "</LEDGERENTRIES.LIST>";
 
                 }
@@ -90,8 +90,8 @@ namespace BrariVia.TallyWs
                 for (int logisticIndex = 0; logisticIndex < data.logistics.Count; logisticIndex++)
                 {
                     strRequest = strRequest + "<LEDGERENTRIES.LIST><ISDEEMEDPOSITIVE>" + IsDeemedTax + "</ISDEEMEDPOSITIVE>";
-                    strRequest = strRequest + "<LEDGERNAME>" + data.logistics[logisticIndex].name.Value + "</LEDGERNAME>";
-                    strRequest = strRequest + "<AMOUNT>" + dynamicPurchaseAmount(isPurchase, data.logistics[logisticIndex].amount.Value) + "</AMOUNT>";
+                    strRequest = strRequest + "<LEDGERNAME>" + XmlText(data.logistics[logisticIndex].name.Value) + "</LEDGERNAME>";
+                    strRequest = strRequest + "<AMOUNT>" + XmlText(dynamicPurchaseAmount(isPurchase, data.logistics[logisticIndex].amount.Value)) + "</AMOUNT>";
                     strRequest = strRequest + "</LEDGERENTRIES.LIST>";
                 }
 

@@ -47,12 +47,13 @@ namespace BrariVia.TallyWs {
                 }
                 strResp = strResp.Replace ("\x5" , "~");
                 strResp = strResp.Replace ("~ ", "~");
-                strResp = Globals.XmlToStr (strResp);
+                // Quotes stay as Tally sent them: each value is escaped where it goes into SQL.
+                strResp = strResp.Replace ("<FLDBLANK></FLDBLANK>", "").Replace ("UDF:", "").Trim ();
                 return Globals.stripNonValidXMLCharacters (strResp);
             }
             catch ( Exception e ) {
                 Globals.writeLog ("ExecuteXml", cmdXml + "\r\n" + e.ToString ());
-                if ( e.HResult.ToString ().Equals ("2146233079") ) {
+                if ( e.HResult.ToString ().Equals ("-2146233079") ) {
                     Globals.writeLog ("ExecuteXml", "Tally Overflow Limit");
                 }
                 // An empty string means failure, and getCompanies stops when it sees one.

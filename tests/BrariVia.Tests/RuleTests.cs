@@ -1,10 +1,12 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BrariVia.TallyWs;
@@ -111,18 +113,116 @@ namespace BrariVia.Tests
             Assert.Equal("O''NeilSons", App.CallPrivate(txl, "getStr", table.Rows.Add("  O'Neil\\Sons \r\n")));
         }
 
-        [Fact]
-        public void ApostropheReachesTheCloudAsTallyHasIt()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void QuotesAndAmpersandsReachTheCloudAsTallyHasThem(bool full)
         {
-            app.Sync();   // then only the new voucher goes, as a reply of one record
-            string narration = "Asha's order " + Environment.TickCount;
-            var voucher = JobTests.Receipt("A-" + Environment.TickCount, "Acme Retail");
+            // A delta sends each new record as a reply of one record; a full load sends all in one reply.
+            if (full)
+            {
+                File.Delete(Path.Combine(app.Cloud.State, "machine-" + Globals.mId + ".db"));
+            }
+            else
+            {
+                app.Sync();
+            }
+            string tick = Environment.TickCount.ToString(), party = "D'Souza & Sons " + tick, narration = "Asha's order " + tick;
+            var record = new JObject { ["partyName"] = party, ["address"] = "2 Church St", ["address1"] = "", ["address2"] = "", ["email"] = "",
+                ["mobileNo"] = "", ["state"] = "Karnataka", ["pincode"] = "560001", ["country"] = "India", ["gstNumber"] = null };   // unregistered
+            Assert.Equal("SUCCESS", new TallyXml().InsertParty("Brari Traders", record.ToString()));
+            var voucher = JobTests.Receipt("A'" + tick, party);
             voucher["narration"] = narration;
             Assert.Equal("SUCCESS", new TallyXml().InsertVoucher("Brari Traders", voucher.ToString()));
+            string address = "D'Souza Lane, Jayanagar", folder = "C:\\Users\\D'Souza\\TallyPrime\\Data\\10000";
+            var kept = SetTallyCompany(address, folder);
+            try
+            {
+                Assert.StartsWith("Status : Sync Completed", app.Sync());
+            }
+            finally
+            {
+                SetTallyCompany(kept.Item1, kept.Item2);
+            }
 
-            Assert.StartsWith("Status : Sync Completed", app.Sync());
+            Assert.Contains(party, App.Column(app.MachineDb("select name from mst_ledger")));
+            Assert.Contains(party, App.Column(app.MachineDb("select ledger from trn_accounting")));
+            var stored = app.MachineDb("select narration, party_name from trn_voucher where voucher_number='A''" + tick + "'").Rows;
+            Assert.Equal(new object[] { narration, party }, stored.Cast<DataRow>().Single().ItemArray);
+            if (full)
+            {
+                Assert.Equal(new object[] { address, folder }, app.MachineDb("select address1, destination from company where guid='" + App.CompanyGuid + "'").Rows[0].ItemArray);
+            }
+        }
 
-            Assert.Contains(narration, App.Column(app.MachineDb("select narration from trn_voucher")));
+        /// <summary>Sets the current company's first address line and data folder in the Tally stand-in; gives the old ones.</summary>
+        private (string, string) SetTallyCompany(string address, string folder)
+        {
+            string file = Path.Combine(app.Tally.State, "tally_data.json");
+            var data = JArray.Parse(File.ReadAllText(file));
+            var company = data[0]["company"];
+            var old = ((string)company["address"][0], (string)company["destination"]);
+            company["address"][0] = address;
+            company["destination"] = folder;
+            File.WriteAllText(file + ".test", data.ToString());
+            File.Replace(file + ".test", file, null);   // the stand-in reads it on every request
+            return old;
+        }
+
+        [Fact]
+        public void InvoiceAndQuotationWithMarkupInTheirTextReachTally()
+        {
+            string tick = Environment.TickCount.ToString();
+            Assert.Equal("SUCCESS", new TallyXml().InsertInvoice("Brari Traders", Invoice("Sales", "I-" + tick, "name").ToString()));
+            Assert.Equal("SUCCESS", new TallyXml().InsertQuotation("Brari Traders", Invoice("Quotation", "Q-" + tick, "ledgerName").ToString()));
+            var numbers = app.TallyVouchers().Select(v => v.Split('\t')[3]).ToList();
+            Assert.Contains("I-" + tick, numbers);
+            Assert.Contains("Q-" + tick, numbers);
+        }
+
+        /// <summary>An invoice or quotation as the phone sends it (its tax lines name their ledger by taxKey).</summary>
+        private static JObject Invoice(string type, string number, string taxKey) => new JObject
+        {
+            ["id"] = 0, ["voucherType"] = type, ["invoiceDate"] = "20240410", ["ledgerName"] = "Acme Retail", ["address"] = "14 MG Road", ["state"] = "Karnataka",
+            ["country"] = "India", ["gstin"] = "", ["voucherNumber"] = number, ["narration"] = "Tea & <snacks>", ["finalTotal"] = "118", ["isOptional"] = "No",
+            ["salesLedger"] = "Sales Account", ["total"] = "100", ["logistics"] = new JArray(),
+            ["items"] = new JArray(new JObject { ["itemDesc"] = "9W \"warm\" & <bright>", ["name"] = "LED Bulb 9W", ["amount"] = "100", ["stockPcs"] = "1", ["rate"] = "100" }),
+            ["tax"] = new JArray(new JObject { [taxKey] = "Output IGST", ["taxRate"] = "18", ["amount"] = "18" }),
+        };
+
+        [Fact]
+        public void SyncOfACompanyWithNoYearTickedEndsAndWritesItsTime()
+        {
+            var years = App.Local("select id, selected from company_finyear where comp_id='" + App.CompanyGuid + "'").Rows.Cast<DataRow>().ToList();
+            Globals.db.ExecuteNonQuery("update company_finyear set selected=0 where comp_id='" + App.CompanyGuid + "'");
+            try
+            {
+                Assert.Contains(SyncTallyScript(), s => s.StartsWith("update company set lastUpdated="));
+            }
+            finally
+            {
+                years.ForEach(y => Globals.db.ExecuteNonQuery("update company_finyear set selected=" + y["selected"] + " where id=" + y["id"]));
+            }
+        }
+
+        [Fact]
+        public void AmountsGoIntoTheScriptWithADotUnderACommaCulture()
+        {
+            File.Delete(Path.Combine(app.Cloud.State, "machine-" + Globals.mId + ".db"));   // a full load, with every amount
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            string[] script;
+            try
+            {
+                script = SyncTallyScript();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            // Brari Traders' sale 3 charges 337.50 of Output CGST; its Cash ledger opens at -25000.00.
+            Assert.Contains(",337.5,337.5,", string.Join("\n", script.Where(s => s.StartsWith("insert into trn_accounting("))));
+            Assert.Contains(",-25000,", string.Join("\n", script.Where(s => s.StartsWith("insert into mst_ledger("))));
         }
 
         [Fact]
@@ -193,8 +293,8 @@ namespace BrariVia.Tests
 
             InsertVouchers(id, voucher);
 
-            // Tally's reason; its quotes come doubled (ExecuteXml doubles them for SQL).
-            const string fail = "^FAIL,Ledger '+No Such Ledger'+ does not exist!$";
+            // Tally's reason, its quotes as Tally gives them.
+            const string fail = "^FAIL,Ledger 'No Such Ledger' does not exist!$";
             Assert.Equal("2", Entry(id).Item1);
             Assert.Matches(fail, Entry(id).Item2);
             var stored = App.Local("select status, status_desc from data_entry where req_type='VOUCHER' and req_id=" + id).Rows[0];

@@ -40,29 +40,29 @@ namespace BrariVia.TallyWs
                         {
                             var row = dtc.Rows[0];
                             strSql = "update company set alterid=" + row["alterid"].ToString()
-                                + ",name ='" + row["name"].ToString().Replace("'", "''")
-                                + "',starttime_from='" + row["starttime_from"].ToString().Replace("'", "''")
-                                + "',books_from='" + row["books_from"].ToString().Replace("'", "''")
-                                + "',ending_at='" + row["ending_at"].ToString().Replace("'", "''")
-                                + "',lastvoucher_date='" + row["lastvoucher_date"].ToString().Replace("'", "''")
-                                + "',thisyear_begin='" + row["thisyear_begin"].ToString().Replace("'", "''")
-                                + "',cheque_name='" + row["cheque_name"].ToString().Replace("'", "''")
-                                + "',contact_name='" + row["contact_name"].ToString().Replace("'", "''")
-                                + "',contact_phone='" + row["contact_phone"].ToString().Replace("'", "''")
-                                + "',contact_email='" + row["contact_email"].ToString().Replace("'", "''")
-                                + "',website='" + row["website"].ToString().Replace("'", "''")
-                                + "',address1='" + row["address1"].ToString().Replace("'", "''")
-                                + "',address2='" + row["address2"].ToString().Replace("'", "''")
-                                + "',address3='" + row["address3"].ToString().Replace("'", "''")
-                                + "',state='" + row["state"].ToString().Replace("'", "''")
-                                + "',pincode='" + row["pincode"].ToString().Replace("'", "''")
-                                + "',country='" + row["country"].ToString().Replace("'", "''")
-                                + "',incometax_no='" + row["incometax_no"].ToString().Replace("'", "''")
-                                + "',gst_no='" + row["gst_no"].ToString().Replace("'", "''")
-                                + "',comp_code='" + row["comp_code"].ToString().Replace("'", "''")
-                                + "',destination='" + row["destination"].ToString().Replace("'", "''")
+                                + ",name ='" + sqlText(row["name"].ToString())
+                                + "',starttime_from='" + sqlText(row["starttime_from"].ToString())
+                                + "',books_from='" + sqlText(row["books_from"].ToString())
+                                + "',ending_at='" + sqlText(row["ending_at"].ToString())
+                                + "',lastvoucher_date='" + sqlText(row["lastvoucher_date"].ToString())
+                                + "',thisyear_begin='" + sqlText(row["thisyear_begin"].ToString())
+                                + "',cheque_name='" + sqlText(row["cheque_name"].ToString())
+                                + "',contact_name='" + sqlText(row["contact_name"].ToString())
+                                + "',contact_phone='" + sqlText(row["contact_phone"].ToString())
+                                + "',contact_email='" + sqlText(row["contact_email"].ToString())
+                                + "',website='" + sqlText(row["website"].ToString())
+                                + "',address1='" + sqlText(row["address1"].ToString())
+                                + "',address2='" + sqlText(row["address2"].ToString())
+                                + "',address3='" + sqlText(row["address3"].ToString())
+                                + "',state='" + sqlText(row["state"].ToString())
+                                + "',pincode='" + sqlText(row["pincode"].ToString())
+                                + "',country='" + sqlText(row["country"].ToString())
+                                + "',incometax_no='" + sqlText(row["incometax_no"].ToString())
+                                + "',gst_no='" + sqlText(row["gst_no"].ToString())
+                                + "',comp_code='" + sqlText(row["comp_code"].ToString())
+                                + "',destination='" + sqlText(row["destination"].ToString())
                                 + "' where machine_id = " + Globals.mId
-                                + " and guid='" + data.data[d].guid.ToString().Replace("'", "''") + "'";
+                                + " and guid='" + sqlText(data.data[d].guid.ToString()) + "'";
                             Globals.writeSql(strSql);
                         }
                         // Finyears
@@ -93,29 +93,29 @@ namespace BrariVia.TallyWs
                 {
                     strSql = "insert into company(machine_id,guid,alterid,name,starttime_from,books_from,ending_at,lastvoucher_date,thisyear_begin,cheque_name,contact_name,contact_phone,contact_email,website,address1,address2,address3,state,pincode,country,incometax_no,gst_no,comp_code,destination,inTally,selected) values ("
                         + Globals.mId + ",'"
-                        + dr["guid"].ToString().Replace("'", "''") + "',"
+                        + sqlText(dr["guid"].ToString()) + "',"
                         + Convert.ToInt32(dr["alterid"].ToString()) + ",'"
-                        + dr["name"].ToString().Replace("'", "''") + "', '"
-                        + dr["starttime_from"].ToString().Replace("'", "''") + "','"
-                        + dr["books_from"].ToString().Replace("'", "''") + "','"
-                        + dr["ending_at"].ToString().Replace("'", "''") + "','"
-                        + dr["lastvoucher_date"].ToString().Replace("'", "''") + "','"
-                        + dr["thisyear_begin"].ToString().Replace("'", "''") + "','"
-                        + dr["cheque_name"].ToString().Replace("'", "''") + "','"
-                        + dr["contact_name"].ToString().Replace("'", "''") + "','"
-                        + dr["contact_phone"].ToString().Replace("'", "''") + "','"
-                        + dr["contact_email"].ToString().Replace("'", "''") + "','"
-                        + dr["website"].ToString().Replace("'", "''") + "','"
-                        + dr["address1"].ToString().Replace("'", "''") + "','"
-                        + dr["address2"].ToString().Replace("'", "''") + "','"
-                        + dr["address3"].ToString().Replace("'", "''") + "','"
-                        + dr["state"].ToString().Replace("'", "''") + "','"
-                        + dr["pincode"].ToString().Replace("'", "''") + "','"
-                        + dr["country"].ToString().Replace("'", "''") + "','"
-                        + dr["incometax_no"].ToString().Replace("'", "''") + "','"
-                        + dr["gst_no"].ToString().Replace("'", "''") + "','"
-                        + dr["comp_code"].ToString().Replace("'", "''") + "','"
-                        + dr["destination"].ToString().Replace("'", "''") + "',1,1)";
+                        + sqlText(dr["name"].ToString()) + "', '"
+                        + sqlText(dr["starttime_from"].ToString()) + "','"
+                        + sqlText(dr["books_from"].ToString()) + "','"
+                        + sqlText(dr["ending_at"].ToString()) + "','"
+                        + sqlText(dr["lastvoucher_date"].ToString()) + "','"
+                        + sqlText(dr["thisyear_begin"].ToString()) + "','"
+                        + sqlText(dr["cheque_name"].ToString()) + "','"
+                        + sqlText(dr["contact_name"].ToString()) + "','"
+                        + sqlText(dr["contact_phone"].ToString()) + "','"
+                        + sqlText(dr["contact_email"].ToString()) + "','"
+                        + sqlText(dr["website"].ToString()) + "','"
+                        + sqlText(dr["address1"].ToString()) + "','"
+                        + sqlText(dr["address2"].ToString()) + "','"
+                        + sqlText(dr["address3"].ToString()) + "','"
+                        + sqlText(dr["state"].ToString()) + "','"
+                        + sqlText(dr["pincode"].ToString()) + "','"
+                        + sqlText(dr["country"].ToString()) + "','"
+                        + sqlText(dr["incometax_no"].ToString()) + "','"
+                        + sqlText(dr["gst_no"].ToString()) + "','"
+                        + sqlText(dr["comp_code"].ToString()) + "','"
+                        + sqlText(dr["destination"].ToString()) + "',1,1)";
                     Globals.writeSql(strSql);
                 }
 

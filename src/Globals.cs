@@ -19,7 +19,6 @@ using System.Net;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PN = System.Drawing.Printing;
 using System.Management;
 using NLog;
 using System.Diagnostics;

@@ -6,7 +6,6 @@ using System.IO;
 using System.Data.SQLite;
 using System.Data;
 using Newtonsoft.Json;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement.Window;
 
 namespace BrariVia
 {

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Management;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using same = System.Environment;
 using ZXing.QrCode;
 using ZXing.Common;
 using BrariVia.TallyWs;
@@ -622,7 +621,7 @@ namespace BrariVia
                 {
                     // Environment.Exit runs in finally, so the process ends even if CloseDatabase
                     // or Application.Exit throws.
-                    same.Exit(0);
+                    Environment.Exit(0);
                 }
             }
         }

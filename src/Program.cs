@@ -60,8 +60,8 @@ namespace BrariVia
             {
                 CurrentCulture = new CultureInfo("en-US"),
                 AnalyzeWithDoctorDump = false,
-                SmtpHost = "email-smtp.ap-south-1.amazonaws.com",
-                Port = 587,
+                SmtpHost = Globals.smtpHost,
+                Port = Globals.smtpPort,
                 UserName = System.Configuration.ConfigurationManager.AppSettings["SmtpUserName"],
                 Password = System.Configuration.ConfigurationManager.AppSettings["SmtpPassword"],
                 EnableSSL = true,

@@ -48,7 +48,7 @@ namespace BrariVia
                         // the flag false when the catch runs.
                         Globals.isTallyConnected = false;
                         Globals.tallyXmlLandedOn = Globals.TALLY_INITIAL_DIR;
-                        if (Globals.strTallyVersion.ToString().Equals("7.0"))
+                        if (Globals.strTallyVersion.Equals("7.0"))
                         {
                             Globals.tallyXmlLandedOn = Path.Combine(Globals.tallyXmlLandedOn, Globals.TALLY_CREDITNOTES_DIR);
                         }
@@ -366,8 +366,8 @@ namespace BrariVia
                     if (Globals.nlmUser.NLM.IsConnectedToInternet)
                     {
                         string post = "{\"requestId\":" + reqId + "}";
-                        string by = await Globals.PostApi("desktop/push-request-status", post).ConfigureAwait(false);
-                        dynamic respData = JsonConvert.DeserializeObject(by);
+                        string statusReply = await Globals.PostApi("desktop/push-request-status", post).ConfigureAwait(false);
+                        dynamic respData = JsonConvert.DeserializeObject(statusReply);
                         // Any data value other than SUCCESS or FAILURE means the request is still
                         // pending, and polling continues.
                         if (respData.data == "SUCCESS")
@@ -680,7 +680,7 @@ namespace BrariVia
             if (result == DialogResult.OK && savedialog.FileName != "")
             {
                 // Saves the Image via a FileStream created by the OpenFile method.
-                using (System.IO.FileStream fs = (System.IO.FileStream)savedialog.OpenFile())
+                using (System.IO.Stream fs = savedialog.OpenFile())
                 {
                     // Saves the Image in the appropriate ImageFormat based upon the
                     // File type selected in the dialog box.

@@ -566,16 +566,11 @@ namespace BrariVia
                 picQrCode.Image = null;
                 return;
             }
-            var writer2 = new ZXing.BarcodeWriter
-            {
-                Options = qrEncOptions,
-                Format = ZXing.BarcodeFormat.QR_CODE
-            };
 
 
             // The text is trimmed before encoding, and the 400x400 result is copied into a new
             // Bitmap for the picture box.
-            using (System.Drawing.Bitmap code = writer2.Write(qrText.Trim()))
+            using (System.Drawing.Bitmap code = writer.Write(qrText.Trim()))
             {
                 picQrCode.Image = new Bitmap(code);
             }

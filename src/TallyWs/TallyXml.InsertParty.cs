@@ -13,17 +13,17 @@ namespace BrariVia.TallyWs
 
             try
             {
-                dynamic restResponse = JsonConvert.DeserializeObject(partyRecord);
+                dynamic partyData = JsonConvert.DeserializeObject(partyRecord);
 
                 str = Envelope.InsertParty;
 
-                str = str.Replace("$$REPORT_NAME", "All Masters").Replace("$$LEDGER_NAME", EscapeLedgerField(restResponse.partyName.Value))
-                .Replace("$$ADDRESS1", EscapeLedgerField(restResponse.address.Value)).Replace("$$ADDRESS2", EscapeLedgerField(restResponse.address1.Value))
-                .Replace("$$ADDRESS3", EscapeLedgerField(restResponse.address2.Value))
-                .Replace("$$LEDGER_EMAIL", EscapeLedgerField(restResponse.email.Value)).Replace("$$LEDGER_MOBILE", EscapeLedgerField(restResponse.mobileNo.Value))
-                .Replace("$$LEDGER_STATE", EscapeLedgerField(restResponse.state.Value)).Replace("$$LEDGER_PINCODE", EscapeLedgerField(restResponse.pincode.Value))
-                .Replace("$$LEDGER_COUNTRY", EscapeLedgerField(restResponse.country.Value))
-                .Replace("$$LEDGER_GSTIN", EscapeLedgerField(restResponse.gstNumber.Value));
+                str = str.Replace("$$REPORT_NAME", "All Masters").Replace("$$LEDGER_NAME", EscapeLedgerField(partyData.partyName.Value))
+                .Replace("$$ADDRESS1", EscapeLedgerField(partyData.address.Value)).Replace("$$ADDRESS2", EscapeLedgerField(partyData.address1.Value))
+                .Replace("$$ADDRESS3", EscapeLedgerField(partyData.address2.Value))
+                .Replace("$$LEDGER_EMAIL", EscapeLedgerField(partyData.email.Value)).Replace("$$LEDGER_MOBILE", EscapeLedgerField(partyData.mobileNo.Value))
+                .Replace("$$LEDGER_STATE", EscapeLedgerField(partyData.state.Value)).Replace("$$LEDGER_PINCODE", EscapeLedgerField(partyData.pincode.Value))
+                .Replace("$$LEDGER_COUNTRY", EscapeLedgerField(partyData.country.Value))
+                .Replace("$$LEDGER_GSTIN", EscapeLedgerField(partyData.gstNumber.Value));
 
                 str += "</TALLYMESSAGE></REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>";
 

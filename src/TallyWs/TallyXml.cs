@@ -33,11 +33,10 @@ namespace BrariVia.TallyWs {
                 HttpResponseMessage response = await Globals.httpClient.PostAsync (getUrl, content).ConfigureAwait (false);
 
                 response.EnsureSuccessStatusCode ();
-                string responseBody = await response.Content.ReadAsStringAsync ().ConfigureAwait (false);
-                strResp = responseBody;
+                strResp = await response.Content.ReadAsStringAsync ().ConfigureAwait (false);
                 // Any "~" already in the reply becomes "-", so the steps below can use "~" as a
                 // marker.
-                strResp = String.IsNullOrEmpty (strResp) ? "" : strResp.Replace ("\0", string.Empty).Replace ("\0", string.Empty).Replace ("\x0003", string.Empty).Replace ("\x0004", string.Empty).Replace ("\x0013", string.Empty).Replace ("\r\n", "").Replace ("~", "-");
+                strResp = String.IsNullOrEmpty (strResp) ? "" : strResp.Replace ("\0", string.Empty).Replace ("\x0003", string.Empty).Replace ("\x0004", string.Empty).Replace ("\x0013", string.Empty).Replace ("\r\n", "").Replace ("~", "-");
                 if ( strResp.StartsWith ("< E N V E L O P E >") ) {
                     // A reply that starts "< E N V E L O P E >" has a space after every character,
                     // so a real space arrives as two or more. "A B" arrives as "A   B ": pairs

@@ -1,7 +1,7 @@
 #!/bin/bash
 # The README's test command: builds the tests (and with them the program) and runs them with
 # xunit's console runner under mono, in a display of its own when none is set. Arguments go to
-# the runner (e.g. -method "BrariVia.Tests.JobTests.J4_FirstSyncReachesTheCloud").
+# the runner (e.g. -method "BrariVia.Tests.JobTests.FirstSyncReachesTheCloud").
 set -euo pipefail
 cd "$(dirname "$0")/.."
 out="$PWD/out/tests"

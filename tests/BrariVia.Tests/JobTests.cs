@@ -15,7 +15,7 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace BrariVia.Tests
 {
-    /// <summary>One test a job of ../shared/PLAN.md, each through the program as a user runs it.</summary>
+    /// <summary>One test for each job of the program, each through the program as a user runs it.</summary>
     [Collection("App")]
     public class JobTests
     {
@@ -28,7 +28,7 @@ namespace BrariVia.Tests
         }
 
         [Fact]
-        public void J1_StartRegistersWithTheCloudAndOpensTheMainWindow()
+        public void StartRegistersWithTheCloudAndOpensTheMainWindow()
         {
             var machine = app.CloudDb("select id, enc_key, version from machines").Rows.Cast<DataRow>().Single();
             Assert.Equal(Convert.ToInt64(machine["id"]), Globals.mId);
@@ -40,7 +40,7 @@ namespace BrariVia.Tests
         }
 
         [Fact]
-        public void J2_StatusShowsVersionMemoryAndFollowsTally()
+        public void StatusShowsVersionMemoryAndFollowsTally()
         {
             Assert.Equal("BrariVia Version : " + typeof(frmMain).Assembly.GetName().Version, app.Ui(() => app.Main.Text));
             Assert.Matches(@"^\d+ MB$", app.Text("lblAvlRam"));
@@ -69,7 +69,7 @@ namespace BrariVia.Tests
         });
 
         [Fact]
-        public void J3_CompanyTreeListsTheYearsAndKeepsAnUntickedYear()
+        public void CompanyTreeListsTheYearsAndKeepsAnUntickedYear()
         {
             app.Click("btnRefresh");
             Assert.Equal(new[] { "Brari Traders " + App.CompanyGuid + ": 2023-2024 2024-2025", "Nilgiri Tea Estates " + App.SecondGuid + ": 2024-2025 2025-2026" },
@@ -118,7 +118,7 @@ namespace BrariVia.Tests
         });
 
         [Fact]
-        public void J4_FirstSyncReachesTheCloud()
+        public void FirstSyncReachesTheCloud()
         {
             // A cloud that holds nothing of this machine yet, as before its first sync.
             File.Delete(Path.Combine(app.Cloud.State, "machine-" + Globals.mId + ".db"));
@@ -136,7 +136,7 @@ namespace BrariVia.Tests
         }
 
         [Fact]
-        public void J4_DeltaSyncCarriesTheChangeAndTheDeletedVoucher()
+        public void DeltaSyncCarriesTheChangeAndTheDeletedVoucher()
         {
             if (app.MachineDb("select guid from trn_voucher").Rows.Count == 0)
             {
@@ -167,7 +167,7 @@ namespace BrariVia.Tests
         };
 
         [Fact]
-        public void J5_AutoSyncTimerTickStartsASync()
+        public void AutoSyncTimerTickStartsASync()
         {
             int before = app.CloudRequests();
             var timer = app.Get<Timer>("tmTallySync");
@@ -189,7 +189,7 @@ namespace BrariVia.Tests
         }
 
         [Fact]
-        public void J6_SettingsAreSavedRegisteredAtLogonAndReadBackAtStart()
+        public void SettingsAreSavedRegisteredAtLogonAndReadBackAtStart()
         {
             string port = app.Tally.Port.ToString();
             app.Click("btnSettings");
@@ -264,7 +264,7 @@ namespace BrariVia.Tests
         }
 
         [Fact]
-        public void J7_IpBroadcastShowsThePairingQrCode()
+        public void IpBroadcastShowsThePairingQrCode()
         {
             var picture = app.Get<PictureBox>("picQrCode");
             app.Ui(() => picture.Image = null);
@@ -282,7 +282,7 @@ namespace BrariVia.Tests
         }
 
         [Fact]
-        public void J8_PhoneUserIsListedApprovedAndRemoved()
+        public void PhoneUserIsListedApprovedAndRemoved()
         {
             string id = app.Cloud.Cli("add-user", "--machine", Globals.mId.ToString(), "--name", "Asha", "--email", "asha@example.in", "--device", "Pixel 7").Trim();
             var grid = app.Get<DataGridView>("dgvUsers");
@@ -309,7 +309,7 @@ namespace BrariVia.Tests
         private string UserStatus(string id) => app.CloudDb("select status from users where client_id=" + id).Rows[0][0] as string;
 
         [Fact]
-        public void J9_PhoneEntryReachesTallyAndItsStatusTheCloud()
+        public void PhoneEntryReachesTallyAndItsStatusTheCloud()
         {
             string number = "P-" + Environment.TickCount;
             string id = app.AddEntry(Receipt(number, "Acme Retail"));
@@ -338,7 +338,7 @@ namespace BrariVia.Tests
         private string EntryStatus(string id) => app.CloudDb("select status from entries where id=" + id).Rows[0][0].ToString();
 
         [Fact]
-        public void J10_ClearDataEmptiesTheCloudAndTheLocalDatabase()
+        public void ClearDataEmptiesTheCloudAndTheLocalDatabase()
         {
             Globals.autosync = true;   // the form then closes to the tray instead of ending the process
             // Something in each database to be cleared.
@@ -365,7 +365,7 @@ namespace BrariVia.Tests
         }
 
         [Fact]
-        public void J11_FeaturesShowWhatTheCloudAnswered()
+        public void FeaturesShowWhatTheCloudAnswered()
         {
             Assert.True(App.WaitFor(() => Globals.subscription != "", 20), "check-internet-conn was not read");
             var features = app.Answer(f => f is frmFeatures, f =>
@@ -386,7 +386,7 @@ namespace BrariVia.Tests
         }
 
         [Fact]
-        public void J12_BackupWritesAReadableCopyOfTheLocalDatabase()
+        public void BackupWritesAReadableCopyOfTheLocalDatabase()
         {
             string file = Path.Combine(app.Root, "backup-" + Environment.TickCount + ".db");
             var backup = app.Answer(f => f is frmBackup, f => { App.Press(f, "Choose file and back up..."); return true; });
@@ -419,7 +419,7 @@ namespace BrariVia.Tests
         }
 
         [Fact]
-        public void J13_TrayButtonTrayIconAndCloseKeepTheProgramRunning()
+        public void TrayButtonTrayIconAndCloseKeepTheProgramRunning()
         {
             Globals.autosync = true;
             var tray = app.Get<NotifyIcon>("notifyIcon1");

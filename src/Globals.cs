@@ -283,7 +283,7 @@ namespace BrariVia
             return returnValue;
         }
 
-        public static string uploadToDrive()
+        public static string uploadToCloud()
         {
             string returnValue = "";
             CloseSqlFile();

@@ -69,7 +69,7 @@ namespace BrariVia
         /// A retry is a nested awaited call with repeatCount + 1. The first call must pass 1 or
         /// less, or the retry message shows at once.
         /// </summary>
-        public async Task RecursiveDriveUpload(int repeatCount, Boolean isAutoSync)
+        public async Task RecursiveCloudUpload(int repeatCount, Boolean isAutoSync)
         {
             try
             {
@@ -87,7 +87,7 @@ namespace BrariVia
                         updatePG("Status : Retrying Data Upload.", Color.Black, 25, Color.Black);
 
                     Application.DoEvents();
-                    string resp = Globals.uploadToDrive();
+                    string resp = Globals.uploadToCloud();
 
                     dynamic Upload_Resp = JsonConvert.DeserializeObject(resp);
 
@@ -100,7 +100,7 @@ namespace BrariVia
                         }
                         else
                         {
-                            frmGDriveDialog frm = new frmGDriveDialog
+                            frmUploadRetryDialog frm = new frmUploadRetryDialog
                             {
                                 TopLevel = true,
                                 TopMost = true
@@ -111,7 +111,7 @@ namespace BrariVia
                             {
                                 // The nested call deletes and reopens the SQL file itself, then
                                 // this level does it again at the end.
-                                await RecursiveDriveUpload((repeatCount + 1), isAutoSync);
+                                await RecursiveCloudUpload((repeatCount + 1), isAutoSync);
                             }
                             else
                             {
@@ -157,7 +157,7 @@ namespace BrariVia
             catch (Exception ex)
             {
                 // An error is shown as a failed sync, and a new SQL file is opened for the next one.
-                Globals.writeLog("RecursiveDriveUpload", ex.ToString());
+                Globals.writeLog("RecursiveCloudUpload", ex.ToString());
                 Globals.OpenSqlFile();
                 this.isBusy = false;
                 updatePG("Status : Data Sync Failed, Please ensure internet is connected.", Color.Red, 0, Color.Black);

@@ -336,7 +336,7 @@ namespace BrariVia
                     Globals.tasksToWait.Clear();
 
                     updatePG("Status : Data processing completed, syncing to cloud.", Color.Black, 40, Color.Black);
-                    await RecursiveDriveUpload(1, isAutoSync);
+                    await RecursiveCloudUpload(1, isAutoSync);
 
                     Globals.isTallySyncing = false;
                     btnStart.Text = "Start Syncing";

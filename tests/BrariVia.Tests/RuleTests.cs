@@ -351,7 +351,7 @@ namespace BrariVia.Tests
             int before = app.CloudRequests();
             try
             {
-                var dialog = app.Answer(f => f is frmGDriveDialog, f =>
+                var dialog = app.Answer(f => f is frmUploadRetryDialog, f =>
                 {
                     File.Delete(uploads);
                     Directory.Move(kept, uploads);
@@ -359,7 +359,7 @@ namespace BrariVia.Tests
                     return true;
                 }, 120);
                 app.Sync(false);
-                Assert.True(dialog.Result, "frmGDriveDialog did not open");
+                Assert.True(dialog.Result, "frmUploadRetryDialog did not open");
                 Assert.True(App.WaitFor(() => !Globals.isTallySyncing, 90), "the sync did not end");
             }
             finally
@@ -388,7 +388,7 @@ namespace BrariVia.Tests
                 Globals.isTallySyncing = true;
                 try
                 {
-                    Assert.True(app.Ui(() => app.Main.RecursiveDriveUpload(1, true)).Wait(60000));
+                    Assert.True(app.Ui(() => app.Main.RecursiveCloudUpload(1, true)).Wait(60000));
                 }
                 finally
                 {

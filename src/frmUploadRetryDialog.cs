@@ -1,8 +1,8 @@
 namespace BrariVia
 {
-    public class frmGDriveDialog : frmConfirm
+    public class frmUploadRetryDialog : frmConfirm
     {
-        public frmGDriveDialog() : base("Upload failed",
+        public frmUploadRetryDialog() : base("Upload failed",
             "The Tally data could not be uploaded to the cloud.\n\nPlease check that the internet is connected, then retry.",
             "Retry", "RETRY")
         {

@@ -738,8 +738,7 @@ namespace BrariVia
             // UI thread without the continuation needing that thread.
             string resp = Task.Run(async () =>
             {
-                string str = await Globals.PostApi("desktop/get-connected-user", postData).ConfigureAwait(false);
-                return str;
+                return await Globals.PostApi("desktop/get-connected-user", postData).ConfigureAwait(false);
             }).Result;
 
             RefreshClients(resp);

@@ -115,8 +115,7 @@ namespace BrariVia.TallyWs
             // UI thread does not wait on a continuation that needs that same thread.
             dynamic response = JsonConvert.DeserializeObject(Task.Run(async () =>
             {
-                string maxAlterId = await Globals.getMaxAlterId(compId).ConfigureAwait(false);
-                return maxAlterId;
+                return await Globals.getMaxAlterId(compId).ConfigureAwait(false);
             }
             ).Result);
 
@@ -159,7 +158,7 @@ namespace BrariVia.TallyWs
                     // Removals for each selected year run before its auto vouchers and before any
                     // new data loads.
                     p_mst_delete_trn(compId, compName, finyearId, year_start, year_end);
-                    response = JsonConvert.DeserializeObject(Task.Run(async () => { string autoVoucherJson = await Globals.getAutoVoucher(compId).ConfigureAwait(false); return autoVoucherJson; }).Result);
+                    response = JsonConvert.DeserializeObject(Task.Run(async () => await Globals.getAutoVoucher(compId).ConfigureAwait(false)).Result);
                     if (response == null)
                         return Task.FromResult(0);
 
